@@ -1,0 +1,10 @@
+namespace JalmeZa.Core.Firmware.Engine;
+
+/// <summary>
+/// Physical link used to reach the device.
+/// </summary>
+public enum TransportKind
+{
+    SerialRtu,
+    Tcp
+}
