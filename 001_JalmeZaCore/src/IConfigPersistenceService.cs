@@ -4,8 +4,14 @@ public interface IConfigPersistenceService
     Task SaveAsync(ConfigurationModel model, string filePath);
     Task<ConfigurationModel> LoadAsync(string filePath);
     ConfigurationModel GetDefaultConfiguration();
+}
+
+public static class ConfigPersistenceServiceExtensions
+{
     /// <summary>
-    /// The default ignores targetModel and just loads from the file.
+    /// Ignores targetModel and just loads from the file (net48 has no default interface methods,
+    /// so this overload lives here).
     /// </summary>
-    public Task<ConfigurationModel> LoadAsync(ConfigurationModel targetModel, string filePath) => LoadAsync(filePath);
+    public static Task<ConfigurationModel> LoadAsync(this IConfigPersistenceService service, ConfigurationModel targetModel, string filePath)
+        => service.LoadAsync(filePath);
 }

@@ -14,18 +14,35 @@ public enum TcpMode
 }
 
 
-/// <summary>append vs one .csv per day</summary>
+/// <summary>How numbers and fields are written in the CSV log.</summary>
 public enum CsvFormat
 {
-    Monolithic, 
-    PerDay, 
+    /// <summary>
+    /// Formatting follows the current regional settings.
+    /// </summary>
+    Regional,
+
+    Standard,
 }
 
 /// <summary>front-end theme; Light and Dark share the exact same layout, only the colors differ.</summary>
 public enum ThemeMode
 {
+    System,
     Light, 
     Dark, 
+}
+
+public enum UpdateState
+{
+    NotInstalled,
+    NoSource,
+    Idle,
+    Checking,
+    UpToDate,
+    Downloading,
+    Ready,
+    Error,
 }
 
 /// <summary>

@@ -204,7 +204,7 @@ public sealed class MonitorService : IDisposable
 
             var what = ok ? $"Modbus TCP {(s.TcpMode == TcpMode.Gateway ? "gateway" : "server")}"
                             + $" listening on {s.TcpBindAddress}:{s.TcpPort}"
-                          : "Modbus TCP start failed on " + server.ErrorDetail;
+                          : "Modbus TCP start failed on " + server.Error;
 
             // Logs a message only when it differs from the last one, so a port conflict retried
             // every 10 s is written once.
@@ -299,7 +299,7 @@ public sealed class MonitorService : IDisposable
             var fresh = s.LoggedChannels.Contains(ch.Channel)
                         && ch.ValidValue is { } v
                         && ch.Updated is { } t && now - t <= maxAge;
-            var value = fresh ? v : float.NaN;
+            var value = fresh ? ch.ValidValue!.Value : float.NaN;
             values[ch.Channel - 1] = value;
             any |= !float.IsNaN(value);
         }

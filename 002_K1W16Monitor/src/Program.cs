@@ -42,11 +42,9 @@ static class Program
         try { RegisterApplicationRestart(demo ? "--demo --minimized" : "--minimized", 0); }
         catch (Exception) { }
 
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
         System.Windows.Forms.Application.EnableVisualStyles();        // before any control is created
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         Ui.Init();                                       // font family and DPI scale
-        System.Windows.Forms.Application.SetDefaultFont(Ui.Font("Segoe UI", 9f, System.Drawing.FontStyle.Regular));
         System.Windows.Forms.Application.SetUnhandledExceptionMode(
             System.Windows.Forms.UnhandledExceptionMode.CatchException);
 
@@ -61,8 +59,8 @@ static class Program
         svc.Start();
         using var updates = new UpdateService(() => svc.Settings);
         using var context = new TrayContext(svc, updates,
-                                            showMainWindow: !minimized && !settings.StartMinimized,
-                                            showFirstRunHint: firstRun && !demo && !minimized);
+                                            showWindow: !minimized && !settings.StartMinimized,
+                                            configureOnShow: firstRun && !demo && !minimized);
 
         // A second launch (or the autostart entry racing the tray icon) signals us to come forward.
         var ui = SynchronizationContext.Current!;

@@ -51,7 +51,7 @@ public sealed class TrayContext : ApplicationContext
         _miOpen = new ToolStripMenuItem("", null, (_, _) => ShowMain())
             { Font = new Font(SystemFonts.MenuFont ?? Control.DefaultFont, FontStyle.Bold) };
         _miConnect = new ToolStripMenuItem("", null, (_, _) => ToggleLink());
-        _miLogs = new ToolStripMenuItem("", null, (_, _) => MainForm.OpenLogFolder(null, _svc.Settings.LogDirectory));
+        _miLogs = new ToolStripMenuItem("", null, (_, _) => UI.MainForm.OpenLogFolder(null, _svc.Settings.LogDirectory));
         _miExit = new ToolStripMenuItem("", null, (_, _) => ExitApplication());
         _miUpdate = new ToolStripMenuItem("", null, (_, _) => InstallUpdate()) { Visible = false };
         _menu = new ContextMenuStrip();
@@ -362,7 +362,7 @@ public sealed class TrayContext : ApplicationContext
     private void OnUserPreferenceChanged(object? sender, UserPreferenceChangedEventArgs e)
     {
         // Only General changes while following the system theme trigger a re-theme.
-        if (e.Category != UserPreferenceCategory.General || _svc.Settings.Theme != AppTheme.System)
+        if (e.Category != UserPreferenceCategory.General || _svc.Settings.Theme != ThemeMode.System)
             return;
         _ui.Post(_ =>
         {

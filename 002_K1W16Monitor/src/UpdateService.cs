@@ -39,18 +39,18 @@ public sealed class UpdateService : IDisposable
     public UpdateService(Func<AppSettings> settings)
     {
         _settings = settings;
-        State = UpdateClient.IsInstalledCopy() ? UpdateState.Idle : UpdateState.Unmanaged;
+        State = UpdateClient.IsInstalledCopy() ? UpdateState.Idle : UpdateState.NotInstalled;
         // First check one minute after start, then every six hours; the result is ignored because
         // CheckAsync catches its own errors.
         _timer = new System.Threading.Timer(_ => _ = CheckAsync(false),
             null, FirstCheck, Period);
     }
 
-    public async Task<UpdateState> CheckAsync(bool manual)
+    public async Task<UpdateState> CheckAsync(bool userInitiated)
     {
         var s = _settings();
         // A copy not installed by the installer is never updated.
-        if (State == UpdateState.Unmanaged)
+        if (State == UpdateState.NotInstalled)
             return State;
         if (!manual && !s.CheckUpdates)
             return State;
@@ -73,8 +73,8 @@ public sealed class UpdateService : IDisposable
             var source = (s.UpdateSource ?? "").Trim();
             if (source.Length == 0)
             {
-                State = UpdateState.NotConfigured;
-                return UpdateState.NotConfigured;
+                State = UpdateState.NoSource;
+                return UpdateState.NoSource;
             }
 
             var client = new UpdateClient(source);

@@ -128,11 +128,11 @@ public partial class FirmwareUpdateForm : Form
             var result = await _repository.GetIndexAsync();
             if (IsDisposed) return;
 
-            _index = result.Index;
+            _index = result.Index ?? new();
             FillReleases();
 
             if (result.Error != null)
-                Log(string.Format(result.Index.Releases.Count > 0 ? T("Fw_IndexFromCache") : T("Fw_IndexFailed"), result.Error));
+                Log(string.Format(_index.Releases.Count > 0 ? T("Fw_IndexFromCache") : T("Fw_IndexFailed"), result.Error));
         }
         finally
         {
@@ -315,7 +315,7 @@ public partial class FirmwareUpdateForm : Form
 
             var question = string.Format(T("Fw_Confirm"), description, _target.DeviceName);
             if (link.IsTcp)
-                question += Environment.NewLine + Environment.NewLine + string.Format(T(""), 38400);
+                question += Environment.NewLine + Environment.NewLine + string.Format(T("Fw_TcpBaudNote"), 38400);
 
             if (MessageBox.Show(this, question, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                 return;

@@ -23,7 +23,7 @@ public sealed record ChannelState(int Channel, bool Enabled, string Name,
     /// or one with no status has no severity.
     /// </summary>
     public ChannelSeverity Severity =>
-        !Enabled || Status is not { } s ? ChannelSeverity.None :
+        !Enabled || Status is not { } s ? ChannelSeverity.Unknown :
         s == 0 ? ChannelSeverity.Normal :
         s is 1 or 3 or 4 or 6 ? ChannelSeverity.Alarm : ChannelSeverity.Warning;
 
@@ -42,7 +42,7 @@ public sealed record ChannelState(int Channel, bool Enabled, string Name,
     };
 }
 
-public enum ChannelSeverity { None, Normal, Warning, Alarm }
+public enum ChannelSeverity { Unknown, Normal, Warning, Alarm }
 
 public enum LinkStatus { Stopped, Connecting, Connected, Error }
 

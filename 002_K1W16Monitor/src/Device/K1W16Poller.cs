@@ -41,7 +41,7 @@ public sealed class K1W16Poller
         _settings = settings;
         // Names start empty rather than null so LabelName can read Length before the first info
         // read.
-        Array.Fill(_names, "");
+        for (int i = 0; i < _names.Length; i++) _names[i] = "";
     }
 
     public async Task RunAsync(CancellationToken ct)
@@ -242,8 +242,8 @@ public sealed class K1W16Poller
 
     private void ClearValues()
     {
-        Array.Clear(_status);
-        Array.Clear(_value);
+        Array.Clear(_status, 0, _status.Length);
+        Array.Clear(_value, 0, _value.Length);
     }
 
     private void Publish(LinkStatus link, bool errors, TimeSpan cycle, string? error)

@@ -131,13 +131,13 @@ public sealed class SimulatedK1W16Port : IRtuPort
             case 0x06:
                 if (start >= _regs.Length) { response = Exception(unit, fc, 0x02); break; }
                 _regs[start] = (ushort)qty;
-                response = frame[..6];
+                response = frame.Take(6).ToArray();
                 break;
             case 0x10:
                 if (start + qty > _regs.Length) { response = Exception(unit, fc, 0x02); break; }
                 for (int i = 0; i < qty; i++)
                     _regs[start + i] = (ushort)((frame[7 + i * 2] << 8) | frame[8 + i * 2]);
-                response = frame[..6];
+                response = frame.Take(6).ToArray();
                 break;
             default:
                 response = Exception(unit, fc, 0x01);

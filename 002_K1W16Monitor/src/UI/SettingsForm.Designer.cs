@@ -169,7 +169,7 @@ public partial class SettingsForm
         numTimeout.BeginInit();
         numAddress.BeginInit();
         tabChannels.SuspendLayout();
-        gridChannels.BeginInit();
+        ((System.ComponentModel.ISupportInitialize)gridChannels).BeginInit();
         tabLog.SuspendLayout();
         numRetention.BeginInit();
         numLogInterval.BeginInit();
@@ -918,7 +918,7 @@ public partial class SettingsForm
         numTimeout.EndInit();
         numAddress.EndInit();
         tabChannels.ResumeLayout(false);
-        gridChannels.EndInit();
+        ((System.ComponentModel.ISupportInitialize)gridChannels).EndInit();
         tabLog.ResumeLayout(false);
         tabLog.PerformLayout();
         numRetention.EndInit();

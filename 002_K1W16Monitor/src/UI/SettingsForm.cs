@@ -351,7 +351,6 @@ public partial class SettingsForm : Form
         using FolderBrowserDialog dialog = new()
         {
             SelectedPath = txtLogDir.Text,
-            UseDescriptionForTitle = true,
             Description = L.T("SetLogDir")
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)

@@ -27,5 +27,5 @@ public sealed record DeviceProfile
     /// Only these three support levels allow programming; any other value leaves the profile
     /// viewable but not writable.
     /// </summary>
-    public bool CanProgram => Support is DeviceSupport.Certified or DeviceSupport.Preview or DeviceSupport.Custom;
+    public bool CanProgram => Support is DeviceSupport.Supported or DeviceSupport.Preview or DeviceSupport.Custom;
 }

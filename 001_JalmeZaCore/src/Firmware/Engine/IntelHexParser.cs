@@ -155,7 +155,7 @@ public static class IntelHexParser
             var result = new byte[hex.Length / 2];
             for (var index = 0; index < result.Length; index++)
             {
-                result[index] = byte.Parse(hex.AsSpan(index * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                result[index] = byte.Parse(hex.Substring(index * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
             }
 
             return result;

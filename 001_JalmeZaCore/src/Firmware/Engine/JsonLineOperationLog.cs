@@ -28,7 +28,7 @@ public sealed class JsonLineOperationLog : IOperationLog, IAsyncDisposable
 
     public string FilePath { get; }
 
-    public async Task WriteAsync(string eventName, object data, CancellationToken cancellationToken)
+    public async Task WriteAsync(string eventName, object? data, CancellationToken cancellationToken)
     {
         var entry = new { Time = DateTimeOffset.Now, Event = eventName, Data = data };
         var line = JsonSerializer.Serialize(entry);
@@ -50,7 +50,7 @@ public sealed class JsonLineOperationLog : IOperationLog, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await _writer.DisposeAsync().ConfigureAwait(false);
+        _writer.Dispose();
         _gate.Dispose();
     }
 }

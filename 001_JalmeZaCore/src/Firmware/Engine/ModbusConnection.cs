@@ -14,7 +14,7 @@ public static class ModbusConnectionFactory
         // 100 ms).
         IModbusConnection transport = options.Kind switch
         {
-            TransportKind.SerialRtu => new SerialRtuModbusConnection(options),
+            TransportKind.Serial => new SerialRtuModbusConnection(options),
             TransportKind.Tcp => new TcpModbusConnection(options),
             _ => throw new ArgumentOutOfRangeException(nameof(options))
         };

@@ -121,7 +121,8 @@ public sealed class ProgrammingService
 
                 // Verification covers whole regions, not just written blocks, so bytes missing
                 // from the image must read back as the erased value.
-                await VerifyAsync(client, profile, image, plan, progress, operationLog, cancellationToken).ConfigureAwait(false);
+                if (plan.VerifyAfterWrite)
+                    await VerifyAsync(client, profile, image, plan, progress, operationLog, cancellationToken).ConfigureAwait(false);
                 if (plan.ResetAfterSuccess)
                 {
                     Report(progress, OperationStage.Resetting, Strings.ResettingDevice, 0, 1);

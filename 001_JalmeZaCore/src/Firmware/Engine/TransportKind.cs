@@ -5,6 +5,6 @@ namespace JalmeZa.Core.Firmware.Engine;
 /// </summary>
 public enum TransportKind
 {
-    SerialRtu,
+    Serial,
     Tcp
 }
