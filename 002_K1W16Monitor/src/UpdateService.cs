@@ -46,7 +46,7 @@ public sealed class UpdateService : IDisposable
             null, FirstCheck, Period);
     }
 
-    public async Task<UpdateState> CheckAsync(bool userInitiated)
+    public async Task<UpdateState> CheckAsync(bool manual)
     {
         var s = _settings();
         // A copy not installed by the installer is never updated.

@@ -15,7 +15,7 @@ public sealed record ChannelState(int Channel, bool Enabled, string Name,
     /// value is finite, so NaN or infinity never reaches display or logging.
     /// </summary>
     public float? ValidValue =>
-        Enabled && Value is { } v && float.IsFinite(v) && Status is { } s && !K1W16Map.IsReadError(s)
+        Enabled && Value is { } v && !float.IsNaN(v) && !float.IsInfinity(v) && Status is { } s && !K1W16Map.IsReadError(s)
             ? v : null;
 
     /// <summary>

@@ -383,7 +383,7 @@ public partial class MainForm : Form
         mnuCheckUpdates.Enabled = false;
         UseWaitCursor = true;
         UpdateState state;
-        try { state = await _updates.CheckAsync(userInitiated: true); }
+        try { state = await _updates.CheckAsync(manual: true); }
         finally { UseWaitCursor = false; mnuCheckUpdates.Enabled = true; }
 
         string caption = L.T("MenuCheckUpdates");
