@@ -409,9 +409,11 @@ public sealed class TrayContext : ApplicationContext
                     icon.Dispose();
             _icons.Clear();
         }
-        // Native icon handles are freed even when not disposing.
+        // Native icon handles are freed even when not disposing; where user32 has no DestroyIcon
+        // (Mono) the call fails quietly, like the other Windows-only calls.
         foreach (var handle in _iconHandles)
-            DestroyIcon(handle);
+            try { DestroyIcon(handle); }
+            catch (Exception) { }
         _iconHandles.Clear();
         base.Dispose(disposing);
     }
