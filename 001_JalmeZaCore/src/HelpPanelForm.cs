@@ -44,6 +44,17 @@ public class HelpPanelForm : Form
         Padding = new Padding(8);
     }
 
+    /// <summary>
+    /// The user's close only hides the panel, so the manager can show it again on the next hover.
+    /// </summary>
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        base.OnFormClosing(e);
+        if (e.CloseReason != CloseReason.UserClosing) return;
+        e.Cancel = true;
+        Hide();
+    }
+
     public void SetHelpText(string? text)
     {
         // Null or empty text brings back the default hover hint instead of leaving the panel

@@ -25,8 +25,8 @@ public class HelpPanelManager
         _ownerForm.Load += (s, e) => TryAttach();
         _ownerForm.FormClosed += (s, e) =>
         {
-            // Closing the owner also closes the panel, so the panel does not outlive it.
-            _panelForm.Close();
+            // Closing the owner also disposes the panel, so the panel does not outlive it.
+            _panelForm.Dispose();
         };
     }
 

@@ -40,7 +40,7 @@ public sealed class ModuleShell
         _parts = parts;
         // The scale never drops below 1, so on displays under 96 DPI the pixel sizes from S() are
         // not shrunk.
-        _scale = Math.Max(1f, form.DeviceDpi / 96f);
+        using (var screen = Graphics.FromHwnd(IntPtr.Zero)) _scale = Math.Max(1f, screen.DpiX / 96f);
         Badge = new DeviceBadge { Name = "shellBadge" };
         Header = new Panel { Name = "shellHeader" };
         CommandBar = new TableLayoutPanel { Name = "shellCommandBar" };

@@ -1,0 +1,116 @@
+using BoardStandIn;
+using JalmeZa.Core.Calibration;
+
+namespace JalmeZaExample.Tests;
+
+public sealed class ExampleTests
+{
+    [Theory]
+    [InlineData(0, 0xFFF6, 0b010, false, -10, true, false)]
+    [InlineData(2, 10, 0b101, true, 10, false, true)]
+    public void ParseReadsModeSignedCorrectionAndStatusBits(ushort mode, ushort ppm, ushort status, bool active, short expectedPpm, bool saved, bool modified)
+    {
+        var r = new ushort[CalibrationPage.REG_CANT];
+        (r[0], r[1], r[2], r[3]) = (mode, 42, ppm, status);
+        // Pickup 1 from offset 5, pickup 2 from 14: N, Dt, pulses (low word first), windows, mHz.
+        ushort[] p1 = [0x1170, 1, 0x4B40, 0x4C, 0x0000, 0x10, 3, 0x4240, 0xF], p2 = [250, 0, 0xF080, 0xF, 0, 0, 0, 0, 0];
+        p1.CopyTo(r, 5);
+        p2.CopyTo(r, 14);
+
+        var e = CalibrationPage.Parse(r);
+
+        Assert.Equal((active, (ushort)42, expectedPpm, saved, modified), (e.Activa, e.Segundos, e.Ppm, e.Guardada, e.Modificada));
+        Assert.Equal((70000u, 5_000_000u, 1_048_576u, (ushort)3, 1_000_000u), (e.Pickup[0].N, e.Pickup[0].Dt, e.Pickup[0].PulsosV, e.Pickup[0].Ventanas, e.Pickup[0].MHz));
+        Assert.Equal((250u, 1_044_608u), (e.Pickup[1].N, e.Pickup[1].Dt));
+        Assert.Throws<ArgumentException>(() => CalibrationPage.Parse(new ushort[CalibrationPage.REG_CANT - 1]));
+    }
+
+    [Theory]
+    [InlineData(5000u, 5_000_000u, 1049u, 1, 1000.0, 1000.404, 0.0, 404.4)]
+    [InlineData(9999u, 10_000_000u, 0u, 0, 999.9, null, 100.01, null)]
+    [InlineData(0u, 5_000_000u, 2_097_152u, 2, null, 1_000_000.0, null, null)]
+    [InlineData(5000u, 0u, 0u, 0, null, null, null, null)]
+    public void LecturaGivesFrequenciesAndPpmOnlyFromWhatWasMeasured(uint n, uint dt, uint pulses, int windows, double? fRec, double? fVent, double? ppmAt1000, double? difVent)
+    {
+        var l = new CalibrationPage.Lectura { N = n, Dt = dt, PulsosV = pulses, Ventanas = (ushort)windows };
+
+        Assert.Equal(fRec, l.FRec.HasValue ? Math.Round(l.FRec.Value, 3) : null);
+        Assert.Equal(fVent, l.FVent.HasValue ? Math.Round(l.FVent.Value, 3) : null);
+        Assert.Equal(ppmAt1000, l.Ppm(1000) is { } p ? Math.Round(p, 2) : null);
+        Assert.Equal(difVent, l.DifVentPpm is { } d ? Math.Round(d, 1) : null);
+    }
+
+    [Fact]
+    public async Task CalibrationRoundTripAgainstTheStandInMeasuresWritesSavesAndClears()
+    {
+        using var server = new BoardServer(new Board(12, crystalPpm: -42), 0);
+        var com = new TcpCommunicator(new ExampleSettings { Port = server.Port });
+        await com.ConnectAsync();
+        try
+        {
+            async Task<CalibrationPage.Estado> Read()
+                => CalibrationPage.Parse((await com.SafeMBM_ReadHoldingRegistersAsync(CalibrationPage.REG_MODO, CalibrationPage.REG_CANT))!);
+
+            Assert.Equal(((ushort)12, Board.Bid), (com.GetSID(), com.GetBID()));
+            Assert.True(await com.SafeMBM_WriteSingleRegisterAsync(CalibrationPage.REG_MODO, 1));
+            await Task.Delay(1200);
+            var measured = await Read();
+            Assert.True(measured.Activa);
+            Assert.InRange(measured.Pickup[0].Ppm(1000)!.Value, -43, -41);
+
+            Assert.True(await com.SafeMBM_WriteSingleRegisterAsync(CalibrationPage.REG_PPM, unchecked((ushort)(short)Math.Round(measured.Pickup[0].Ppm(1000)!.Value))));
+            var written = await Read();
+            Assert.Equal(((short)-42, false, true), (written.Ppm, written.Guardada, written.Modificada));
+            Assert.InRange(written.Pickup[0].Ppm(1000)!.Value, -1, 1);
+
+            Assert.True(await com.SafeMBM_WriteSingleCoilAsync(CalibrationPage.COIL_GUARDAR, true));
+            var saved = await Read();
+            Assert.Equal(((short)-42, true, false), (saved.Ppm, saved.Guardada, saved.Modificada));
+
+            Assert.True(await com.SafeMBM_WriteSingleCoilAsync(CalibrationPage.COIL_BORRAR, true));
+            var cleared = await Read();
+            Assert.Equal(((short)0, false, false), (cleared.Ppm, cleared.Guardada, cleared.Modificada));
+            Assert.False(await com.SafeMBM_WriteSingleRegisterAsync(CalibrationPage.REG_PPM, unchecked((ushort)(short)-30001)));
+        }
+        finally
+        {
+            await com.DisconnectAsync();
+        }
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void BusyDisablesCommandsAndItsEndRestoresTheModulesLastChoice(bool enabledWhileBusy)
+    {
+        using var form = new ExampleForm(new ExampleSettings(), new TcpCommunicator(new ExampleSettings()));
+        var read = (Button)form.Controls.Find("btnReadFromDevice", true).Single();
+        Assert.False(read.Enabled); // offline
+        form.Shell.SetCommandsEnabled(true);
+        Assert.True(read.Enabled);
+
+        form.Shell.SetBusy(true);
+        Assert.Equal((false, true), (read.Enabled, form.UseWaitCursor));
+        form.Shell.SetCommandsEnabled(enabledWhileBusy);
+        Assert.False(read.Enabled);
+        form.Shell.SetBusy(false);
+
+        Assert.Equal((enabledWhileBusy, false, false), (read.Enabled, form.UseWaitCursor, form.Shell.IsBusy));
+    }
+
+    [Theory]
+    [InlineData(CloseReason.WindowsShutDown, true, false)]
+    [InlineData(CloseReason.TaskManagerClosing, true, false)]
+    [InlineData(CloseReason.ApplicationExitCall, true, false)]
+    [InlineData(CloseReason.UserClosing, true, true)]
+    [InlineData(CloseReason.FormOwnerClosing, false, false)]
+    public void ClosingThatNeedsNoQuestionPassesWithoutSaving(CloseReason reason, bool dirty, bool reloadingForLanguage)
+    {
+        using var form = new ExampleForm(new ExampleSettings(), new TcpCommunicator(new ExampleSettings()));
+        var saves = 0;
+        var e = new FormClosingEventArgs(reason, false);
+
+        Assert.True(form.Shell.HandleClosing(e, dirty, reloadingForLanguage, () => ++saves > 0));
+        Assert.Equal((false, 0), (e.Cancel, saves));
+    }
+}
