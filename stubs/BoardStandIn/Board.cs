@@ -9,18 +9,32 @@ namespace BoardStandIn;
 /// coil 0 restarts, coil 14 saves the correction, coil 15 clears it.
 /// Its crystal runs CrystalPpm fast, so every time it measures is that much long and every
 /// frequency that much low until a correction (902) divides it out.
+/// Writing 0x55 to register 11 restarts it into its bootloader, which answers only unit 0xF7 (the
+/// application answers every other unit): coil 1, 2, 3 or 10 selects general, configuration,
+/// EEPROM or flash mode. In general mode registers 0..4 give version, maximum packet, device id,
+/// erase block and write block (PIC18F46K22: 64, 64); 10, 11 and 12 unlock flash, EEPROM and
+/// configuration with 0x55AA and lock them with 0; 0x14 = 0x55 erases the application flash
+/// (0x1000..0xFFFF, only while unlocked); 0x0F = 0x55 restarts into the application. In the other
+/// modes register n is the byte at address n (flash by its low 16 bits); writes to a locked region
+/// or below the application are refused. The memory stays as written, and the SID is the word at
+/// flash 0x1020 (low byte first): an image sets the SID its application reports.
 /// </summary>
 public sealed class Board(ushort sid, double crystalPpm = 137, double hz1 = 1000, double hz2 = 250)
 {
     public const ushort Bid = 0x0431;
     public const ushort RegLive = 20, RegMode = 900, RegPpm = 902, RegP1 = 905;
     public const ushort CoilRestart = 0, CoilSave = 14, CoilClear = 15;
-    public const byte IllegalAddress = 2, IllegalValue = 3;
+    public const ushort RegBootEntry = 11, BootEntryValue = 0x55, DeviceId = 0x5440;
+    public const byte BootSlave = 0xF7, IllegalAddress = 2, IllegalValue = 3, Refused = 4;
+    public const int SidAddress = 0x1020, AppStart = 0x1000;
     /// <summary>Crystal window, 2^20 µs of board time.</summary>
     private const double Window = 1.048576;
     /// <summary>Live mode ends unless mode 1 is written again within this many seconds.</summary>
     private const double RenewSeconds = 120;
-    private const double BootSeconds = 2;
+    private const double BootSeconds = 2, EntrySeconds = 0.5;
+    private const ushort General = 1, Configuration = 2, Eeprom = 3, Flash = 10;
+    /// <summary>Version, maximum packet, device id, erase block, write block.</summary>
+    private static readonly ushort[] BootInfo = [0x0102, 256, DeviceId, 64, 64];
 
     private readonly double[] _inputHz = [hz1, hz2];
     private readonly ushort[] _settings = [1, 60, 1, 4]; // slave address, pulses/rev P1 and P2, averaging
@@ -28,11 +42,19 @@ public sealed class Board(ushort sid, double crystalPpm = 137, double hz1 = 1000
     private short _ppm, _savedPpm;
     private bool _stored, _active, _measured;
     private double _start, _end, _renewed, _bootUntil;
+    private readonly byte[] _flash = Erased(0x10000, (SidAddress, (byte)sid), (SidAddress + 1, (byte)(sid >> 8)));
+    private readonly byte[] _eeprom = Erased(0x400), _configuration = Erased(14);
+    private readonly bool[] _unlocked = new bool[3]; // flash, EEPROM, configuration
+    private bool _bootloader;
+    private ushort _bootMode = General;
 
-    public ushort Sid => sid;
+    public ushort Sid => (ushort)(_flash[SidAddress] | _flash[SidAddress + 1] << 8);
 
-    /// <summary>After a restart the board answers nothing for a while.</summary>
-    public bool Booting => _clock.Elapsed.TotalSeconds < _bootUntil;
+    /// <summary>A worn flash byte whose bit 0 always reads 0, so verifying an image fails there.</summary>
+    public int? WornCell { get; init; }
+
+    /// <summary>Whether a request to this unit gets an answer; after a restart nothing does for a while.</summary>
+    public bool Answers(byte unit) => _clock.Elapsed.TotalSeconds >= _bootUntil && (unit == BootSlave) == _bootloader;
 
     /// <summary>Board seconds per true second: the crystal's error over the applied correction.</summary>
     private double Rate => (1 + crystalPpm / 1e6) / (1 + _ppm / 1e6);
@@ -40,6 +62,7 @@ public sealed class Board(ushort sid, double crystalPpm = 137, double hz1 = 1000
     public ushort[]? Read(ushort address, ushort count)
     {
         var now = Tick();
+        if (_bootloader) return BootRead(address, count);
         var words = new ushort[count];
         for (var i = 0; i < count; i++)
         {
@@ -53,11 +76,15 @@ public sealed class Board(ushort sid, double crystalPpm = 137, double hz1 = 1000
     public byte Write(ushort address, ushort[] values)
     {
         var now = Tick();
+        if (_bootloader) return BootWrite(address, values, now);
         for (var i = 0; i < values.Length; i++)
         {
             var value = values[i];
             switch (address + i)
             {
+                case RegBootEntry when value == BootEntryValue:
+                    Restart(now, true, EntrySeconds);
+                    break;
                 case >= 2 and <= 5 and var a:
                     _settings[a - 2] = value;
                     break;
@@ -88,17 +115,85 @@ public sealed class Board(ushort sid, double crystalPpm = 137, double hz1 = 1000
     public byte WriteCoil(ushort address, bool on)
     {
         var now = Tick();
+        if (_bootloader)
+        {
+            if (address is not (General or Configuration or Eeprom or Flash)) return IllegalAddress;
+            if (on) _bootMode = address;
+            return 0;
+        }
         if (address is not (CoilRestart or CoilSave or CoilClear)) return IllegalAddress;
         if (!on) return 0;
         if (address == CoilSave) (_savedPpm, _stored) = (_ppm, true);
         if (address == CoilClear) (_ppm, _savedPpm, _stored) = (0, 0, false);
-        if (address == CoilRestart)
+        if (address == CoilRestart) Restart(now, false, BootSeconds);
+        return 0;
+    }
+
+    /// <summary>An unsaved correction, the measurement and the unlocks do not survive a restart.</summary>
+    private void Restart(double now, bool bootloader, double seconds)
+    {
+        (_ppm, _active, _measured) = (_savedPpm, false, false);
+        (_bootloader, _bootMode, _bootUntil) = (bootloader, General, now + seconds);
+        Array.Clear(_unlocked, 0, _unlocked.Length);
+    }
+
+    /// <summary>The memory the bootloader mode reaches, and its lock; null in general mode.</summary>
+    private (byte[] Memory, int Lock)? Region => _bootMode switch
+    {
+        Flash => (_flash, 0),
+        Eeprom => (_eeprom, 1),
+        Configuration => (_configuration, 2),
+        _ => null,
+    };
+
+    private ushort[]? BootRead(ushort address, ushort count)
+    {
+        var memory = Region?.Memory;
+        if (address + count > (memory?.Length ?? BootInfo.Length)) return null;
+        var words = new ushort[count];
+        for (var i = 0; i < count; i++)
+            words[i] = memory is null ? BootInfo[address + i] : (ushort)(memory[address + i] & (memory == _flash && address + i == WornCell ? 0xFE : 0xFF));
+        return words;
+    }
+
+    private byte BootWrite(ushort address, ushort[] values, double now)
+    {
+        if (Region is (var memory, var lockIndex))
         {
-            // An unsaved correction and the measurement do not survive a restart.
-            (_ppm, _active, _measured) = (_savedPpm, false, false);
-            _bootUntil = now + BootSeconds;
+            if (!_unlocked[lockIndex]) return Refused;
+            if (address + values.Length > memory.Length || memory == _flash && address < AppStart) return IllegalAddress;
+            if (values.Any(v => v > byte.MaxValue)) return IllegalValue;
+            for (var i = 0; i < values.Length; i++) memory[address + i] = (byte)values[i];
+            return 0;
+        }
+        for (var i = 0; i < values.Length; i++)
+        {
+            switch (address + i, values[i])
+            {
+                case (>= 10 and <= 12 and var a, (0x55AA or 0) and var v):
+                    _unlocked[a - 10] = v != 0;
+                    break;
+                case (0x14, 0x55):
+                    if (!_unlocked[0]) return Refused;
+                    for (var a = AppStart; a < _flash.Length; a++) _flash[a] = 0xFF;
+                    break;
+                case (0x0F, 0x55):
+                    Restart(now, false, EntrySeconds);
+                    break;
+                case (>= 10 and <= 12 or 0x0F or 0x14, _):
+                    return IllegalValue;
+                default:
+                    return IllegalAddress;
+            }
         }
         return 0;
+    }
+
+    private static byte[] Erased(int length, params (int Address, byte Value)[] bytes)
+    {
+        var memory = Enumerable.Repeat((byte)0xFF, length).ToArray();
+        foreach (var (address, value) in bytes) memory[address] = value;
+        return memory;
     }
 
     private double Tick()
@@ -113,7 +208,7 @@ public sealed class Board(ushort sid, double crystalPpm = 137, double hz1 = 1000
         var measured = _measured ? (_active ? now : _end) - _start : 0;
         return address switch
         {
-            0 => sid,
+            0 => Sid,
             1 => Bid,
             >= 2 and <= 5 => _settings[address - 2],
             >= RegLive and < RegLive + 4 => Half((uint)Math.Round(_inputHz[(address - RegLive) / 2] / Rate * 1000), (address - RegLive) % 2),

@@ -5,8 +5,8 @@ namespace BoardStandIn;
 
 /// <summary>
 /// Modbus TCP on loopback for one <see cref="Board"/>: each MBAP frame carries one request
-/// (FC03, FC05, FC06, FC16) and gets one reply under the same header, whatever the unit id;
-/// while the board restarts, requests go unanswered.
+/// (FC03, FC05, FC06, FC16) and gets one reply under the same header; requests to a unit the
+/// board does not answer (<see cref="Board.Answers"/>) go unanswered.
 /// </summary>
 public sealed class BoardServer : IDisposable
 {
@@ -48,9 +48,7 @@ public sealed class BoardServer : IDisposable
             {
                 var pdu = new byte[Math.Max(0, (header[4] << 8 | header[5]) - 1)];
                 if (!await FillAsync(stream, pdu)) return;
-                byte[]? reply;
-                lock (_board) reply = _board.Booting ? null : Answer(pdu);
-                if (reply is null) continue;
+                if (Answer(_board, header[6], pdu) is not { } reply) continue;
                 var frame = new byte[7 + reply.Length];
                 Array.Copy(header, frame, 4);
                 frame[4] = (byte)((reply.Length + 1) >> 8);
@@ -74,7 +72,13 @@ public sealed class BoardServer : IDisposable
         return true;
     }
 
-    private byte[] Answer(byte[] pdu)
+    /// <summary>The reply PDU to a request PDU for the unit, or null when there is none.</summary>
+    internal static byte[]? Answer(Board board, byte unit, byte[] pdu)
+    {
+        lock (board) return board.Answers(unit) ? Reply(board, pdu) : null;
+    }
+
+    private static byte[] Reply(Board board, byte[] pdu)
     {
         if (pdu.Length < 5) return Error(pdu.Length > 0 ? pdu[0] : (byte)0, Board.IllegalValue);
         var function = pdu[0];
@@ -84,19 +88,19 @@ public sealed class BoardServer : IDisposable
         {
             case 3:
                 if (value is 0 or > 125) return Error(function, Board.IllegalValue);
-                if (_board.Read(address, value) is not { } words) return Error(function, Board.IllegalAddress);
+                if (board.Read(address, value) is not { } words) return Error(function, Board.IllegalAddress);
                 var reply = new byte[2 + 2 * words.Length];
                 (reply[0], reply[1]) = (function, (byte)(2 * words.Length));
                 for (var i = 0; i < words.Length; i++)
                     (reply[2 + 2 * i], reply[3 + 2 * i]) = ((byte)(words[i] >> 8), (byte)words[i]);
                 return reply;
             case 5:
-                return value is 0xFF00 or 0 ? Echo(pdu, _board.WriteCoil(address, value != 0)) : Error(function, Board.IllegalValue);
+                return value is 0xFF00 or 0 ? Echo(pdu, board.WriteCoil(address, value != 0)) : Error(function, Board.IllegalValue);
             case 6:
-                return Echo(pdu, _board.Write(address, [value]));
+                return Echo(pdu, board.Write(address, [value]));
             case 16:
                 if (value == 0 || pdu.Length < 6 || pdu[5] != 2 * value || pdu.Length != 6 + 2 * value) return Error(function, Board.IllegalValue);
-                return Echo(pdu, _board.Write(address, Enumerable.Range(0, value).Select(i => Word(6 + 2 * i)).ToArray()));
+                return Echo(pdu, board.Write(address, Enumerable.Range(0, value).Select(i => Word(6 + 2 * i)).ToArray()));
             default:
                 return Error(function, 1);
         }

@@ -31,9 +31,9 @@ public static class FirmwareUpdater
         try { image = IntelHexParser.ParseFile(imagePath); }
         catch (Exception ex) when (ex is IOException or IntelHexException or UnauthorizedAccessException)
         {
-            // Only file and parse failures become messages; any other exception reaches the
-            // caller.
-            return new[] { ex.Message };
+            // Only file and parse failures become messages, a parse failure with the line of its
+            // record; any other exception reaches the caller.
+            return new[] { ex is IntelHexException hex ? string.Format(ChromeText.Get("Fw_HexLine"), hex.LineNumber, hex.Message) : ex.Message };
         }
         var errors = ProgrammingPlanner.ValidateImage(image, profile).Take(5).ToList();
         // An image that passes validation but has no bytes inside the profile's flash range is

@@ -16,6 +16,8 @@ public sealed class ExampleSettings : ISettingsService
     /// <summary>The board (or its stand-in) as Modbus TCP; never the public port 502 by default.</summary>
     public string Host { get; set; } = "127.0.0.1";
     public int Port { get; set; } = 15030;
+    /// <summary>Serial port for firmware updates (Modbus RTU at 38400 baud); empty updates over the TCP link.</summary>
+    public string FirmwarePort { get; set; } = "";
 
     string ISettingsService.UserLanguage
     {

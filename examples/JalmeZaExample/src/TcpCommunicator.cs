@@ -61,7 +61,10 @@ public sealed class TcpCommunicator(ExampleSettings settings) : IModbusCommunica
         ? $"Modbus TCP {settings.Host}:{settings.Port} · SID {_sid} · BID 0x{_bid:X4}"
         : $"Modbus TCP {settings.Host}:{settings.Port} · " + ChromeText.Get("Offline");
 
-    public FirmwareLink GetFirmwareLink() => new(true, "", 0, settings.Host, settings.Port, Slave);
+    /// <summary>The TCP link, or RTU on the settings' firmware port when one is set.</summary>
+    public FirmwareLink GetFirmwareLink() => settings.FirmwarePort is { Length: > 0 } port
+        ? new(false, port, ProgrammingService.BootloaderBaudRate, "", 0, Slave)
+        : new(true, "", 0, settings.Host, settings.Port, Slave);
 
     public Task<ushort[]?> SafeMBM_ReadHoldingRegistersAsync(ushort baseAddress, ushort numRegisters, CancellationToken token = default)
         => SafeAsync<ushort[]>(link => link.ReadHoldingRegistersAsync(Slave, baseAddress, numRegisters, token));

@@ -144,7 +144,7 @@ public sealed class TcpModbusConnection(ConnectionOptions options) : IModbusConn
             }
             // A socket that polls readable with nothing to read has been closed by the peer; it is
             // dropped so the next ConnectAsync opens a new one.
-            if (client.Client.Poll(0, SelectMode.SelectRead))
+            if (client.Client.Poll(0, SelectMode.SelectRead) && client.Available == 0)
             {
                 Close();
                 throw new IOException("The Modbus TCP connection was closed by the remote host.");
