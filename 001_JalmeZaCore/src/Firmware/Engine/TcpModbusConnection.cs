@@ -12,17 +12,17 @@ namespace JalmeZa.Core.Firmware.Engine;
 /// address. The reply is read by polling Available so a timeout leaves no read pending on the
 /// socket and the next request can reuse it.
 /// </summary>
-public sealed class TcpModbusConnection(ConnectionOptions options) : IModbusConnection
+public sealed class TcpModbusConnection(ConnectionOptions options) : ModbusPduConnection
 {
     private TcpClient? _client;
     private ushort _transactionId;
 
-    public bool IsConnected => _client?.Connected == true;
+    public override bool IsConnected => _client?.Connected == true;
 
     /// <summary>
     /// The connect attempt is bounded by ReadTimeoutMs.
     /// </summary>
-    public async Task ConnectAsync(CancellationToken cancellationToken)
+    public override async Task ConnectAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         if (IsConnected) return;
@@ -55,13 +55,7 @@ public sealed class TcpModbusConnection(ConnectionOptions options) : IModbusConn
         _client = client;
     }
 
-    public Task DisconnectAsync(CancellationToken cancellationToken)
-    {
-        Close();
-        return Task.CompletedTask;
-    }
-
-    public Task ResetInputAsync(CancellationToken cancellationToken)
+    public override Task ResetInputAsync(CancellationToken cancellationToken)
     {
         if (IsConnected)
         {
@@ -72,25 +66,7 @@ public sealed class TcpModbusConnection(ConnectionOptions options) : IModbusConn
         return Task.CompletedTask;
     }
 
-    public async Task<ushort[]> ReadHoldingRegistersAsync(byte slave, ushort address, ushort count, CancellationToken cancellationToken)
-        => ModbusPdu.Registers(await ExchangeAsync(slave, ModbusPdu.ReadHoldingRegisters(address, count), cancellationToken).ConfigureAwait(false));
-
-    public Task WriteSingleCoilAsync(byte slave, ushort address, bool value, CancellationToken cancellationToken)
-        => ExchangeAsync(slave, ModbusPdu.WriteSingleCoil(address, value), cancellationToken);
-
-    public Task WriteSingleRegisterAsync(byte slave, ushort address, ushort value, CancellationToken cancellationToken)
-        => ExchangeAsync(slave, ModbusPdu.WriteSingleRegister(address, value), cancellationToken);
-
-    public Task WriteMultipleRegistersAsync(byte slave, ushort address, ReadOnlyMemory<ushort> values, CancellationToken cancellationToken)
-        => ExchangeAsync(slave, ModbusPdu.WriteMultipleRegisters(address, values.Span), cancellationToken);
-
-    public ValueTask DisposeAsync()
-    {
-        Close();
-        return default;
-    }
-
-    private void Close()
+    protected override void Close()
     {
         _client?.Dispose();
         _client = null;
@@ -99,7 +75,7 @@ public sealed class TcpModbusConnection(ConnectionOptions options) : IModbusConn
     /// <summary>
     /// Sends one request and returns the checked reply PDU (without the MBAP header).
     /// </summary>
-    private async Task<byte[]> ExchangeAsync(byte slave, byte[] pdu, CancellationToken cancellationToken)
+    protected override async Task<byte[]> ExchangeAsync(byte slave, byte[] pdu, CancellationToken cancellationToken)
     {
         var client = _client ?? throw new IOException("The Modbus TCP connection is not open.");
         cancellationToken.ThrowIfCancellationRequested();
