@@ -194,10 +194,13 @@ public sealed class TrayContext : ApplicationContext
             return;
         if (snap.Link == LinkStatus.Connected)
             _wasConnected = true;
-        // Warns only on the change into Error and only after a connection once succeeded, so a
-        // failed first connect or repeated error snapshots give no balloon.
+        // Warns only on the change into Error and only after a connection succeeded since the
+        // last warning, so a failed first connect or the failed retries give no balloon.
         if (snap.Link == LinkStatus.Error && _lastLink != LinkStatus.Error && _wasConnected)
+        {
             _tray.ShowBalloonTip(5000, AppName, L.F("BalloonLinkLost", snap.LastError ?? ""), ToolTipIcon.Warning);
+            _wasConnected = false;
+        }
         _lastLink = snap.Link;
 
         NotifyAlarms(snap);

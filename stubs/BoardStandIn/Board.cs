@@ -8,7 +8,9 @@ namespace BoardStandIn;
 /// first; board temperature in 0.1 °C), 900..922 calibration as CalibrationPage reads it,
 /// coil 0 restarts, coil 14 saves the correction, coil 15 clears it.
 /// Its crystal runs CrystalPpm fast, so every time it measures is that much long and every
-/// frequency that much low until a correction (902) divides it out.
+/// frequency that much low. The live values (20..24) divide the correction (902) out; the
+/// calibration block (900..922) measures with the uncorrected crystal, so it keeps proposing the
+/// same correction however often that is written.
 /// Writing 0x55 to register 11 restarts it into its bootloader, which answers only unit 0xF7 (the
 /// application answers every other unit): coil 1, 2, 3 or 10 selects general, configuration,
 /// EEPROM or flash mode. In general mode registers 0..4 give version, maximum packet, device id,
@@ -56,8 +58,11 @@ public sealed class Board(ushort sid, double crystalPpm = 137, double hz1 = 1000
     /// <summary>Whether a request to this unit gets an answer; after a restart nothing does for a while.</summary>
     public bool Answers(byte unit) => _clock.Elapsed.TotalSeconds >= _bootUntil && (unit == BootSlave) == _bootloader;
 
+    /// <summary>Board seconds per true second of the uncorrected crystal.</summary>
+    private double CrystalRate => 1 + crystalPpm / 1e6;
+
     /// <summary>Board seconds per true second: the crystal's error over the applied correction.</summary>
-    private double Rate => (1 + crystalPpm / 1e6) / (1 + _ppm / 1e6);
+    private double Rate => CrystalRate / (1 + _ppm / 1e6);
 
     public ushort[]? Read(ushort address, ushort count)
     {
@@ -224,15 +229,15 @@ public sealed class Board(ushort sid, double crystalPpm = 137, double hz1 = 1000
     }
 
     /// <summary>
-    /// One of a pickup's nine words: N pulses and their time Dt (µs) from its clock, the pulses
-    /// counted over whole crystal windows and the windows, and its frequency in mHz.
+    /// One of a pickup's nine words: N pulses and their time Dt (µs) from its uncorrected clock,
+    /// the pulses counted over whole crystal windows and the windows, and its frequency in mHz.
     /// </summary>
     private ushort Pickup(double hz, double seconds, int word)
     {
         var n = (uint)Math.Floor(hz * seconds);
-        var dt = (uint)Math.Round(n / hz * Rate * 1e6);
-        var windows = (ushort)Math.Floor(seconds * Rate / Window);
-        var pulses = (uint)Math.Floor(hz * windows * Window / Rate);
+        var dt = (uint)Math.Round(n / hz * CrystalRate * 1e6);
+        var windows = (ushort)Math.Floor(seconds * CrystalRate / Window);
+        var pulses = (uint)Math.Floor(hz * windows * Window / CrystalRate);
         var mhz = dt == 0 ? 0 : (uint)Math.Round(n * 1e9 / dt);
         return word switch
         {

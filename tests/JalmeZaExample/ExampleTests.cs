@@ -1,4 +1,5 @@
 using BoardStandIn;
+using JalmeZa.Core;
 using JalmeZa.Core.Calibration;
 
 namespace JalmeZaExample.Tests;
@@ -40,41 +41,49 @@ public sealed class ExampleTests
         Assert.Equal(difVent, l.DifVentPpm is { } d ? Math.Round(d, 1) : null);
     }
 
+    private static IEnumerable<Control> All(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
     [Fact]
-    public async Task CalibrationRoundTripAgainstTheStandInMeasuresWritesSavesAndClears()
+    public void CalibrationTabProposesTheMeasuredErrorAndWritingItTwiceKeepsItUntilSaved()
     {
-        using var server = new BoardServer(new Board(12, crystalPpm: -42), 0);
-        var com = new TcpCommunicator(new ExampleSettings { Port = server.Port });
-        await com.ConnectAsync();
+        using var ui = new UiPump();
+        using var server = new BoardServer(new Board(12, crystalPpm: 137), 0);
+        var settings = new ExampleSettings { Port = server.Port };
+        var com = new TcpCommunicator(settings);
+        using var form = new ExampleForm(settings, com);
         try
         {
-            async Task<CalibrationPage.Estado> Read()
-                => CalibrationPage.Parse((await com.SafeMBM_ReadHoldingRegistersAsync(CalibrationPage.REG_MODO, CalibrationPage.REG_CANT))!);
+            form.Show();
+            ((Button)form.Controls.Find("buttonConnect", true).Single()).PerformClick();
+            Assert.True(ui.Until(com.GetConnectionStatus), "not connected");
+            var tabs = (TabControl)form.Controls.Find("tabControl1", true).Single();
+            var page = tabs.TabPages["tabPageCalibration"]!;
+            tabs.SelectedTab = page;
+            var (reference, proposal) = (All(page).OfType<NumericUpDown>().First(), All(page).OfType<NumericUpDown>().Last());
+            Button Command(string key) => All(page).OfType<Button>().Single(b => b.Text == ChromeText.Get(key));
+            var boardPpm = All(page).OfType<Label>().Single(l => l.Text == ChromeText.Get("Cal_BoardPpm"));
+            var board = boardPpm.Parent!.Controls[boardPpm.Parent.Controls.IndexOf(boardPpm) + 1];
+            void Press(string key, string expected)
+            {
+                Assert.True(ui.Until(() => Command(key).Enabled), key + " stays disabled");
+                Command(key).PerformClick();
+                Assert.True(ui.Until(() => board.Text == expected), $"{key}: {board.Text}");
+            }
 
-            Assert.Equal(((ushort)12, Board.Bid), (com.GetSID(), com.GetBID()));
-            Assert.True(await com.SafeMBM_WriteSingleRegisterAsync(CalibrationPage.REG_MODO, 1));
-            await Task.Delay(1200);
-            var measured = await Read();
-            Assert.True(measured.Activa);
-            Assert.InRange(measured.Pickup[0].Ppm(1000)!.Value, -43, -41);
-
-            Assert.True(await com.SafeMBM_WriteSingleRegisterAsync(CalibrationPage.REG_PPM, unchecked((ushort)(short)Math.Round(measured.Pickup[0].Ppm(1000)!.Value))));
-            var written = await Read();
-            Assert.Equal(((short)-42, false, true), (written.Ppm, written.Guardada, written.Modificada));
-            Assert.InRange(written.Pickup[0].Ppm(1000)!.Value, -1, 1);
-
-            Assert.True(await com.SafeMBM_WriteSingleCoilAsync(CalibrationPage.COIL_GUARDAR, true));
-            var saved = await Read();
-            Assert.Equal(((short)-42, true, false), (saved.Ppm, saved.Guardada, saved.Modificada));
-
-            Assert.True(await com.SafeMBM_WriteSingleCoilAsync(CalibrationPage.COIL_BORRAR, true));
-            var cleared = await Read();
-            Assert.Equal(((short)0, false, false), (cleared.Ppm, cleared.Guardada, cleared.Modificada));
-            Assert.False(await com.SafeMBM_WriteSingleRegisterAsync(CalibrationPage.REG_PPM, unchecked((ushort)(short)-30001)));
+            reference.Value = 1000;
+            Press("Cal_Start", "0 ppm · " + ChromeText.Get("Cal_NotCalibrated"));
+            Assert.True(ui.Until(() => proposal.Value == 137), "proposed " + proposal.Value);
+            Press("Cal_WritePpm", "+137 ppm · " + ChromeText.Get("Cal_Unsaved"));
+            ui.Until(() => proposal.Value != 137, 1.5);
+            Assert.Equal(137, proposal.Value);
+            Press("Cal_WritePpm", "+137 ppm · " + ChromeText.Get("Cal_Unsaved"));
+            Press("Cal_Save", "+137 ppm · " + ChromeText.Get("Cal_Saved"));
         }
         finally
         {
-            await com.DisconnectAsync();
+            var disconnect = com.DisconnectAsync();
+            ui.Until(() => disconnect.IsCompleted);
         }
     }
 

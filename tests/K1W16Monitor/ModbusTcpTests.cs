@@ -100,4 +100,16 @@ public sealed class ModbusTcpTests
         Assert.Equal(readOnly ? new byte[] { 0x86, 0x04 } : Pdu(0x06, 4090, 1234), reply);
         Assert.Equal(readOnly ? 0 : 1234, ReadRegisters(port, 4090, 1, unit: 7)[0]);
     }
+
+    [Fact]
+    public void GatewayAnswersPathUnavailableAfterDisconnectUntilConnect()
+    {
+        using var box = new Sandbox();
+        using var svc = Serve(box, TcpMode.Gateway, out var port);
+
+        svc.StopLink();
+        Assert.Equal(new byte[] { 0x83, 0x0A }, Request(port, 7, Pdu(0x03, 0, 1)));
+        svc.StartLink();
+        Assert.Equal(new ushort[] { 849 }, ReadRegisters(port, 0, 1, unit: 7));
+    }
 }

@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using K1W16Monitor.Device;
 using K1W16Monitor.Modbus;
 using K1W16Monitor.Server;
 
@@ -30,7 +32,7 @@ public sealed class SerialTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "k1w16-" + Guid.NewGuid().ToString("N"));
     private readonly Process _socat;
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private readonly RtuMaster _master;
     private Task? _standIn;
 
@@ -127,5 +129,40 @@ public sealed class SerialTests : IDisposable
             n += stream.Read(reply, n, reply.Length - n);
 
         Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 7, 9, 0x03, 4, 0x03, 0x51, 0x12, 0x01 }, reply);
+    }
+
+    [SerialFact]
+    public void TrayWarnsOnceWhenAWorkingLinkIsLostAndAgainAfterAReconnect()
+    {
+        using var box = new Sandbox();
+        var settings = box.Settings();
+        (settings.PortName, settings.BaudRate, settings.ResponseTimeoutMs, settings.NotifyAlarms) = (A, 19200, 200, false);
+        using var ui = new UiPump();
+        using var svc = new MonitorService(settings, demo: false);
+        using var updates = new UpdateService(() => settings);
+        using var tray = new TrayContext(svc, updates, showWindow: false);
+        var icon = (NotifyIcon)typeof(TrayContext).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
+        int balloons = 0, errors = 0;
+        icon.BalloonTipShown += (_, _) => balloons++;
+        svc.SnapshotUpdated += (_, snap) => { if (snap.Link == LinkStatus.Error) Interlocked.Increment(ref errors); };
+        void LoseTheLink()
+        {
+            Assert.True(ui.Until(() => svc.Snapshot.Link == LinkStatus.Connected, 15), "never connected");
+            _cts.Cancel();
+            _standIn!.Wait();
+            _cts = new();
+            Interlocked.Exchange(ref errors, 0);
+        }
+        StartStandIn();
+        svc.Start();
+        LoseTheLink();
+        // The retry after the loss fails too: still one balloon.
+        Assert.True(ui.Until(() => Volatile.Read(ref errors) >= 2, 15), "no retry failed");
+        ui.Until(() => false, 0.5);
+        Assert.Equal(1, balloons);
+
+        StartStandIn();
+        LoseTheLink();
+        Assert.True(ui.Until(() => balloons == 2, 15), "no balloon after the reconnect");
     }
 }

@@ -18,6 +18,7 @@ public sealed class RtuMaster : IDisposable
     private readonly SemaphoreSlim _lock = new(1, 1);
     private readonly Stopwatch _sinceLastFrame = Stopwatch.StartNew();
     private IRtuPort? _port;
+    private bool _disposed;
 
     /// <summary>
     /// Transactions that got a valid, non-exception reply; fields so readers can use Interlocked.
@@ -70,10 +71,19 @@ public sealed class RtuMaster : IDisposable
         finally { _lock.Release(); }
     }
 
-    public void Dispose() => Close();
+    /// <summary>
+    /// Closes the port for good: a later transaction throws ObjectDisposedException instead of
+    /// opening it again.
+    /// </summary>
+    public void Dispose()
+    {
+        _disposed = true;
+        Close();
+    }
 
     private IRtuPort OpenCore()
     {
+        if (_disposed) throw new ObjectDisposedException(nameof(RtuMaster));
         if (_port is { IsOpen: true } open) return open;
         _port?.Dispose();
         _port = null;

@@ -78,21 +78,21 @@ public sealed class ServerRegisterMap
     /// </summary>
     public static IEnumerable<(string Address, string Type, string Description)> Describe()
     {
-        yield return ($"0-{K1W16End - 1}", "", "K1W16 block (FC03 / FC04)");
-        yield return ("0", "UINT16", "SID, firmware number");
-        yield return ("1", "UINT16", "BID, board id (0x1201)");
+        yield return ($"0-{K1W16End - 1}", "", L.T("MapK1W16Block"));
+        yield return ("0", "UINT16", L.T("MapSid"));
+        yield return ("1", "UINT16", L.T("MapBid"));
         for (int ch = 1; ch <= 16; ch++)
         {
             int b = ChannelStart + (ch - 1) * 4;
-            yield return ($"{b}", "UINT16", $"Channel {ch}: enabled (0/1)");
-            yield return ($"{b + 1}", "UINT16", $"Channel {ch}: status 0..7 (65535 = no data)");
-            yield return ($"{b + 2}-{b + 3}", "FLOAT32", $"Channel {ch}: value, high word first (NaN = no data)");
+            yield return ($"{b}", "UINT16", L.F("MapChEnabled", ch));
+            yield return ($"{b + 1}", "UINT16", L.F("MapChStatus", ch));
+            yield return ($"{b + 2}-{b + 3}", "FLOAT32", L.F("MapChValue", ch));
         }
 
-        yield return ($"{MonitorStart}-{MonitorEnd - 1}", "", "Monitor block (FC03 / FC04)");
-        yield return ($"{MonitorStart}", "UINT16", "Link: 0 stopped, 1 connecting, 2 connected, 3 error");
-        yield return ($"{MonitorStart + 1}", "UINT16", "Seconds since the last good read (65535 = none)");
+        yield return ($"{MonitorStart}-{MonitorEnd - 1}", "", L.T("MapMonitorBlock"));
+        yield return ($"{MonitorStart}", "UINT16", L.T("MapLink"));
+        yield return ($"{MonitorStart + 1}", "UINT16", L.T("MapSinceGood"));
         for (int ch = 1; ch <= 16; ch++)
-            yield return ($"{MonitorStart + 1 + ch}", "INT16", $"Channel {ch}: value x 10 (-32768 = no data)");
+            yield return ($"{MonitorStart + 1 + ch}", "INT16", L.F("MapChValue10", ch));
     }
 }
