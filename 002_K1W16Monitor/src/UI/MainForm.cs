@@ -368,7 +368,12 @@ public partial class MainForm : Form
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        try { Process.Start(new ProcessStartInfo(manual) { UseShellExecute = true }); }
+        // Mono's shell open of a document stops before it reaches xdg-open, so there it is asked
+        // directly.
+        var start = Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", "\"" + manual + "\"")
+            : new ProcessStartInfo(manual) { UseShellExecute = true };
+        try { Process.Start(start); }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException)
         {
             MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
