@@ -21,7 +21,7 @@ public static class EvtenexTheme
         var p = Palette;
         bool input = root is TextBoxBase or ComboBox or ListBox or ListView or NumericUpDown or DomainUpDown;
         if (IsDefault(root.BackColor))
-            root.BackColor = input ? p.Input : root is TabPage or DataGridView or UserControl ? p.Card : p.Surface;
+            root.BackColor = input ? p.Input : root is TabPage or UserControl ? p.Card : p.Surface;
         if (IsDefault(root.ForeColor)) root.ForeColor = p.Text;
         switch (root)
         {
@@ -34,14 +34,6 @@ public static class EvtenexTheme
                 break;
             case LinkLabel l:
                 l.LinkColor = l.ActiveLinkColor = p.Accent;
-                break;
-            case DataGridView grid:
-                grid.BackgroundColor = p.Card;
-                grid.GridColor = p.Border;
-                grid.DefaultCellStyle.BackColor = p.Input;
-                grid.DefaultCellStyle.ForeColor = p.Text;
-                grid.DefaultCellStyle.SelectionBackColor = p.Highlight;
-                grid.DefaultCellStyle.SelectionForeColor = p.Text;
                 break;
             case ToolStrip strip:
                 strip.BackColor = p.Card;

@@ -3,6 +3,7 @@ using System.Diagnostics;
 namespace BoardStandIn;
 
 /// <summary>
+/// Part of the stand-in for the calibrating board, not the product.
 /// The calibrating board's Modbus map, computed from its state when each request arrives:
 /// 0 SID, 1 BID, 2..5 settings, 20..24 live values (pickup 1 and 2 frequency in mHz, low word
 /// first; board temperature in 0.1 °C), 900..922 calibration as CalibrationPage reads it,

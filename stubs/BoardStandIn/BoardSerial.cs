@@ -4,6 +4,7 @@ using System.IO.Ports;
 namespace BoardStandIn;
 
 /// <summary>
+/// Part of the stand-in for the calibrating board, not the product.
 /// Modbus RTU for the same <see cref="Board"/> on a serial port at 38400 baud, 8N1 (for example one
 /// end of a socat pty pair; Mono needs stubs/ioctl_shim.so to open a pty). A request ends once the
 /// length its function code gives has arrived, or at a silence; a frame with a bad CRC or for a

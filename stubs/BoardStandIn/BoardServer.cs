@@ -4,6 +4,7 @@ using System.Net.Sockets;
 namespace BoardStandIn;
 
 /// <summary>
+/// Part of the stand-in for the calibrating board, not the product.
 /// Modbus TCP on loopback for one <see cref="Board"/>: each MBAP frame carries one request
 /// (FC03, FC05, FC06, FC16) and gets one reply under the same header; requests to a unit the
 /// board does not answer (<see cref="Board.Answers"/>) go unanswered.

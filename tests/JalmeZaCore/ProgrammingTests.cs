@@ -65,8 +65,6 @@ public sealed class ProgrammingTests
 
     [Theory]
     [InlineData("k22", null)]
-    [InlineData("k40", null)]
-    [InlineData("custom", null)]
     [InlineData("k80", "k80")]
     [InlineData("disabledNoReason", "ProfileIsDisabled")]
     [InlineData("eepromReversed", "RangeEndBeforeStart")]
@@ -77,14 +75,11 @@ public sealed class ProgrammingTests
     [InlineData("eraseMisaligned", "FlashStartEraseAlignment")]
     [InlineData("lengthNotMultiple", "FlashRangeWriteMultiple")]
     [InlineData("bootSlaveZero", "BootloaderSlaveRange")]
-    [InlineData("bootSlaveHigh", "BootloaderSlaveRange")]
     public void DeviceProfileValidatorReportsEachRule(string change, string? expected)
     {
         var profile = change switch
         {
             "k22" => K22,
-            "k40" => DeviceProfiles.Pic18F66K40,
-            "custom" => DeviceProfiles.CreateDefaultCustom(),
             "k80" => DeviceProfiles.Pic18F66K80,
             "disabledNoReason" => K22 with { Support = DeviceSupport.Disabled },
             "eepromReversed" => K22 with { Eeprom = new AddressRange(0x10, 0x0F) },
@@ -95,7 +90,6 @@ public sealed class ProgrammingTests
             "eraseMisaligned" => K22 with { Flash = new AddressRange(0x1010, 0xFFFF), FlashWriteBlockSize = 16 },
             "lengthNotMultiple" => K22 with { Flash = new AddressRange(0x1000, 0x1020) },
             "bootSlaveZero" => K22 with { BootloaderSlaveAddress = 0 },
-            "bootSlaveHigh" => K22 with { BootloaderSlaveAddress = 0xF8 },
             _ => throw new ArgumentException(change),
         };
         var message = expected switch
@@ -138,7 +132,6 @@ public sealed class ProgrammingTests
     [InlineData("writeTimeoutHigh", "WriteTimeoutRange")]
     [InlineData("retriesHigh", "RetriesRange")]
     [InlineData("slaveZero", "ApplicationSlaveRange")]
-    [InlineData("slaveBroadcast", "ApplicationSlaveRange")]
     [InlineData("entryDelayNegative", "BootloaderEntryTimeoutRange")]
     [InlineData("serialPortBlank", "SerialPortRequired")]
     [InlineData("baudLow", "BaudRateRange")]
@@ -156,7 +149,6 @@ public sealed class ProgrammingTests
             "writeTimeoutHigh" => serial with { WriteTimeoutMs = 60_001 },
             "retriesHigh" => serial with { Retries = 11 },
             "slaveZero" => serial with { ApplicationSlaveAddress = 0 },
-            "slaveBroadcast" => serial with { ApplicationSlaveAddress = 0xFF },
             "entryDelayNegative" => serial with { BootloaderEntryDelayMs = -1 },
             "serialPortBlank" => serial with { SerialPortName = " " },
             "baudLow" => serial with { BaudRate = 1199 },

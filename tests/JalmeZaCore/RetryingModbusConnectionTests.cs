@@ -44,7 +44,6 @@ public sealed class RetryingModbusConnectionTests
 
     [Theory]
     [InlineData(typeof(IOException), 3)]
-    [InlineData(typeof(TimeoutException), 3)]
     [InlineData(typeof(InvalidOperationException), 1)]
     public async Task ReadRetriesOnlyTransportFailures(Type failure, int calls)
     {

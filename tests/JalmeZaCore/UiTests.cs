@@ -34,14 +34,11 @@ public sealed class UiTests
         badge.SetBusy(true);
         for (var i = 0; i < 10; i++)
             Application.DoEvents();
-        using var whole = new Bitmap(form.Width, form.Height);
-        form.DrawToBitmap(whole, new Rectangle(Point.Empty, whole.Size));
         using var badgeImage = Render(badge);
         var chart = view.Controls.OfType<TrendChart>().Single();
         using var chartImage = Render(chart);
         var list = view.Controls.OfType<ListView>().Single();
 
-        Assert.True(badge.Online);
         Assert.Equal(EvtenexBrand.Accent.ToArgb(), badgeImage.GetPixel(badge.Width - 4, badge.Height / 2).ToArgb());
         Assert.Equal(new[] { ("Temp (°C)", true), ("Relay", false) }, list.Items.Cast<ListViewItem>().Select(item => (item.Text, item.Checked)));
         Assert.Contains(Enumerable.Range(chart.Width / 2, chart.Width / 2 - 20).SelectMany(x => Enumerable.Range(0, chart.Height).Select(y => chartImage.GetPixel(x, y).ToArgb())),

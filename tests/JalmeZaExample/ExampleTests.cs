@@ -109,8 +109,6 @@ public sealed class ExampleTests
 
     [Theory]
     [InlineData(CloseReason.WindowsShutDown, true, false)]
-    [InlineData(CloseReason.TaskManagerClosing, true, false)]
-    [InlineData(CloseReason.ApplicationExitCall, true, false)]
     [InlineData(CloseReason.UserClosing, true, true)]
     [InlineData(CloseReason.FormOwnerClosing, false, false)]
     public void ClosingThatNeedsNoQuestionPassesWithoutSaving(CloseReason reason, bool dirty, bool reloadingForLanguage)

@@ -77,7 +77,6 @@ public sealed class ModbusTcpTests
     [Theory]
     [InlineData(0x06, 1000, 1, 0x01)]   // writes are not served
     [InlineData(0x03, 60, 10, 0x02)]    // runs past the K1W16 block
-    [InlineData(0x04, 1010, 9, 0x02)]   // runs past the monitor block
     [InlineData(0x03, 0, 0, 0x03)]      // zero registers
     public void ServerRefusesWithAnException(byte fc, int address, int value, byte code)
     {

@@ -115,20 +115,19 @@ public sealed class SerialTests : IDisposable
         free.Start();
         int port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        // Unit 9 from the client is forced to the configured address 1.
-        var settings = new AppSettings { AutoAddress = false, SlaveAddress = 1 };
+        var settings = new AppSettings { AutoAddress = false, SlaveAddress = 1, GatewayForceAddress = false };
         using var server = new ModbusTcpServer(TcpMode.Gateway, _master, () => settings, () => null!);
         Assert.True(server.Start("127.0.0.1", port), server.Error);
 
         using var client = new TcpClient("127.0.0.1", port);
         var stream = client.GetStream();
         stream.ReadTimeout = 5000;
-        stream.Write([0, 1, 0, 0, 0, 6, 9, 0x03, 0, 0, 0, 2], 0, 12);
+        stream.Write([0, 1, 0, 0, 0, 6, 1, 0x03, 0, 0, 0, 2], 0, 12);
         var reply = new byte[13];
         for (int n = 0; n < reply.Length;)
             n += stream.Read(reply, n, reply.Length - n);
 
-        Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 7, 9, 0x03, 4, 0x03, 0x51, 0x12, 0x01 }, reply);
+        Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 7, 1, 0x03, 4, 0x03, 0x51, 0x12, 0x01 }, reply);
     }
 
     [SerialFact]

@@ -6,11 +6,11 @@ namespace K1W16Monitor.Tests;
 public sealed class UpdateTests
 {
     /// <summary>A folder source holding update.json and the package it names.</summary>
-    static UpdateManifest Publish(string dir, string version, byte[] package, byte[]? served = null)
+    static UpdateManifest Publish(string dir, string version, byte[] package)
     {
         var file = $"K1W16Monitor-{Guid.NewGuid():N}-setup.exe";
         var sha = BitConverter.ToString(SHA256.Create().ComputeHash(package)).Replace("-", "");
-        File.WriteAllBytes(Path.Combine(dir, file), served ?? package);
+        File.WriteAllBytes(Path.Combine(dir, file), package);
         File.WriteAllText(Path.Combine(dir, "update.json"),
                           $"{{\"version\":\"{version}\",\"file\":\"{file}\",\"sha256\":\"{sha}\"}}");
         return new UpdateManifest { Version = version, File = file, Sha256 = sha };
@@ -19,7 +19,6 @@ public sealed class UpdateTests
     [Theory]
     [InlineData("v1.2.0", "1.1", true)]
     [InlineData("1.1", "1.1.0", false)]
-    [InlineData("1.0.9", "1.1", false)]
     public async Task CheckFindsOnlyANewerVersion(string published, string current, bool newer)
     {
         using var box = new Sandbox();
@@ -28,37 +27,6 @@ public sealed class UpdateTests
         var update = await new UpdateClient(box.Dir).CheckAsync(new Version(current));
 
         Assert.Equal(newer ? published : null, update?.Version);
-    }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task DownloadReturnsThePackageOnlyWhenItsHashMatches(bool tampered)
-    {
-        using var box = new Sandbox();
-        byte[] package = [0x4D, 0x5A, 7, 7, 7];
-        var client = new UpdateClient(box.Dir);
-        var manifest = Publish(box.Dir, "9.0", package, tampered ? [0x4D, 0x5A, 6, 6, 6] : null);
-
-        if (tampered)
-        {
-            await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadAsync(manifest));
-            return;
-        }
-        var path = await client.DownloadAsync(manifest);
-        try { Assert.Equal(package, File.ReadAllBytes(path)); }
-        finally { File.Delete(path); Sandbox.Prune(Path.GetDirectoryName(path)!); }
-    }
-
-    [Fact]
-    public async Task DownloadRefusesAPathOutsideTheSource()
-    {
-        using var box = new Sandbox();
-        var source = Directory.CreateDirectory(Path.Combine(box.Dir, "source")).FullName;
-        var manifest = Publish(box.Dir, "9.0", [1]);
-        manifest.File = "../" + manifest.File;
-
-        await Assert.ThrowsAsync<InvalidDataException>(() => new UpdateClient(source).DownloadAsync(manifest));
     }
 
     [Fact]

@@ -85,14 +85,7 @@ public sealed partial class ExampleForm : Form
 
         _help = new HelpPanelManager(this);
         _help.SetHelp(buttonConnect, L("Connects to the board over Modbus TCP and reads its SID and BID.", "Conecta con la placa por Modbus TCP y lee su SID y BID."));
-        _help.SetHelp(buttonDisconnect, L("Closes the connection to the board.", "Cierra la conexión con la placa."));
-        _help.SetHelp(buttonSettings, L("Host and port of the board.", "Dirección y puerto de la placa."));
-        _help.SetHelp(btnReadFromDevice, L("Reads every parameter of the board's firmware map.", "Lee todos los parámetros del mapa de firmware de la placa."));
-        _help.SetHelp(btnSendConfigToDevice, L("Writes the settings (the writable parameters) to the board.", "Escribe los ajustes (los parámetros modificables) en la placa."));
-        _help.SetHelp(btnDeviceReset, L("Restarts the board and connects again once it answers; an unsaved clock correction is lost.", "Reinicia la placa y vuelve a conectar cuando responde; una corrección sin guardar se pierde."));
-        _help.SetHelp(listParameters, L("The parameters of the firmware map the board's SID selects.", "Los parámetros del mapa de firmware que elige el SID de la placa."));
         _help.SetHelp(calibrationPage, L("Calibrates the board's clock against a reference frequency on pickup 1.", "Calibra el reloj de la placa con una frecuencia de referencia en el pickup 1."));
-        _help.SetHelp(trendsPage, L("Tick signals to plot them; Pause freezes the chart, Clear empties it, Export writes a CSV file.", "Marque señales para trazarlas; Pausa congela el gráfico, Borrar lo vacía, Exportar escribe un CSV."));
 
         OnClick((_, _) => NewConfiguration(), btnNew, nuevoToolStripMenuItem);
         OnClick((_, _) => OpenConfiguration(), btnLoadFromFile, abrirToolStripMenuItem);
