@@ -4,14 +4,19 @@ using System.Collections.Concurrent;
 /// Runs a test's UI work on the test's own thread: while it is installed, async continuations and
 /// posts queue here, and Until runs them together with the windows' messages and timers. Mono's
 /// WindowsFormsSynchronizationContext posts to the thread that first used it, which may be another
-/// test's.
+/// test's, and each new control installs it unless AutoInstall is off.
 /// </summary>
 sealed class UiPump : SynchronizationContext, IDisposable
 {
     readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _posts = new();
     readonly SynchronizationContext? _previous = Current;
+    readonly bool _autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
 
-    public UiPump() => SetSynchronizationContext(this);
+    public UiPump()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SetSynchronizationContext(this);
+    }
 
     public override void Post(SendOrPostCallback d, object? state) => _posts.Enqueue((d, state));
 
@@ -29,5 +34,9 @@ sealed class UiPump : SynchronizationContext, IDisposable
         }
     }
 
-    public void Dispose() => SetSynchronizationContext(_previous);
+    public void Dispose()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = _autoInstall;
+        SetSynchronizationContext(_previous);
+    }
 }
