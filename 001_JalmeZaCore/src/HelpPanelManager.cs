@@ -55,9 +55,9 @@ public class HelpPanelManager
     {
         if (control == null || string.IsNullOrEmpty(helpText)) return;
         _helpMap[control] = helpText;
-        // Controls registered after attaching are hooked straight away, but only while help is
-        // enabled.
-        if (_attached && _enabled)
+        // Controls registered after attaching are hooked straight away, enabled or not: the
+        // handlers themselves do nothing while help is disabled.
+        if (_attached)
         {
             SubscribeControl(control);
         }

@@ -108,7 +108,9 @@ public sealed class MonitorService : IDisposable
         if (_pollTask is not null) return;
         var s = _settings;
 
-        // In demo mode the master talks to the simulated board instead of opening a COM port.
+        // In demo mode the master talks to the simulated board instead of opening a COM port. A
+        // master the server made while the link was stopped lets its port go first.
+        _master?.Dispose();
         _master = new RtuMaster(_simulated is {} sim
             ? () => sim
             : () => new SerialRtuPort(s.PortName, s.BaudRate, s.Parity, s.StopBits));
@@ -135,6 +137,7 @@ public sealed class MonitorService : IDisposable
         catch (AggregateException) { /* the port was pulled out from under the poll: fine */ }
         if (_poller is not null) _poller.Updated -= OnPollerUpdated;
         _master?.Dispose();          // releases the COM handle
+        _master = null;              // a server started while stopped makes its own, on the current settings
         _pollTask = null;
         _pollCts?.Dispose();
         _pollCts = null;
@@ -191,8 +194,9 @@ public sealed class MonitorService : IDisposable
             if (_disposed || !_settings.TcpEnabled) return;
             var s = _settings;
             _lastServerAttempt = DateTime.Now;
-            // Created here when the server starts before any link; StartLink replaces it later.
-            _master ??= new RtuMaster(() => new SerialRtuPort(s.PortName, s.BaudRate, s.Parity, s.StopBits));
+            // Created here when the server starts while no link runs, on the simulated board in
+            // demo mode; StartLink replaces it later.
+            _master ??= new RtuMaster(_simulated is {} sim ? () => sim : () => new SerialRtuPort(s.PortName, s.BaudRate, s.Parity, s.StopBits));
 
             var server = new ModbusTcpServer(s.TcpMode, _master,
                                              () => _settings,

@@ -41,6 +41,18 @@ public sealed class ProgrammingTests
     }
 
     [Fact]
+    public async Task ResetForgetsTheModeSoTheRestartedBootloaderIsPutInGeneralModeAgain()
+    {
+        var connection = new RetryingModbusConnectionTests.FakeConnection();
+        var client = new BootloaderClient(connection, 0xF7);
+
+        await client.ResetAsync(CancellationToken.None);
+        await client.ReadInfoAsync(CancellationToken.None);
+
+        Assert.Equal(new ushort[] { 1, 1 }, connection.Coils);
+    }
+
+    [Fact]
     public void BuildSkipsErasedConfiguration()
         => Assert.Empty(ProgrammingPlanner.Build(Image((0x300000, 0xFF)), K22, new ProgrammingPlan(false, false, true)));
 

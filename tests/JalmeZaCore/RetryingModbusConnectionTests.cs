@@ -4,10 +4,11 @@ namespace JalmeZa.Core.Tests;
 
 public sealed class RetryingModbusConnectionTests
 {
-    /// <summary>Throws the queued failures in turn, then answers with one register.</summary>
-    private sealed class FakeConnection(params Exception[] failures) : IModbusConnection
+    /// <summary>Throws the queued failures in turn, then answers each register with 42; keeps the coils written.</summary>
+    internal sealed class FakeConnection(params Exception[] failures) : IModbusConnection
     {
         private readonly Queue<Exception> _failures = new(failures);
+        public List<ushort> Coils { get; } = [];
         public int Calls { get; private set; }
         public int Resets { get; private set; }
         public bool IsConnected => true;
@@ -23,12 +24,17 @@ public sealed class RetryingModbusConnectionTests
         public Task<ushort[]> ReadHoldingRegistersAsync(byte slave, ushort address, ushort count, CancellationToken cancellationToken)
         {
             Calls++;
-            return _failures.Count > 0 ? Task.FromException<ushort[]>(_failures.Dequeue()) : Task.FromResult(new ushort[] { 42 });
+            return _failures.Count > 0 ? Task.FromException<ushort[]>(_failures.Dequeue()) : Task.FromResult(Enumerable.Repeat((ushort)42, count).ToArray());
         }
 
-        public Task WriteSingleCoilAsync(byte slave, ushort address, bool value, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task WriteSingleCoilAsync(byte slave, ushort address, bool value, CancellationToken cancellationToken)
+        {
+            Coils.Add(address);
+            return Task.CompletedTask;
+        }
+
         public Task WriteSingleRegisterAsync(byte slave, ushort address, ushort value, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task WriteMultipleRegistersAsync(byte slave, ushort address, ReadOnlyMemory<ushort> values, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task WriteMultipleRegistersAsync(byte slave, ushort address, ReadOnlyMemory<ushort> values, CancellationToken cancellationToken) => Task.CompletedTask;
         public ValueTask DisposeAsync() => default;
     }
 

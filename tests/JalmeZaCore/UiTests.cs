@@ -15,7 +15,7 @@ public sealed class UiTests
         {
             Signals =
             [
-                new TrendSignal { Key = "t", Name = () => "Temp", Unit = "°C", Group = "Analog", DefaultOn = true, Read = () => 20 + n++ % 5 },
+                new TrendSignal { Key = "t", Name = () => "Temp", Unit = "°C", Group = "Analog", DefaultOn = true, Read = () => n++ < 11 ? 20 + n % 5 : 1000 },
                 new TrendSignal { Key = "d", Name = () => "Relay", Kind = TrendKind.Digital, Group = "Digital", Read = () => 1 },
             ],
         };
@@ -43,6 +43,14 @@ public sealed class UiTests
         Assert.Equal(new[] { ("Temp (°C)", true), ("Relay", false) }, list.Items.Cast<ListViewItem>().Select(item => (item.Text, item.Checked)));
         Assert.Contains(Enumerable.Range(chart.Width / 2, chart.Width / 2 - 20).SelectMany(x => Enumerable.Range(0, chart.Height).Select(y => chartImage.GetPixel(x, y).ToArgb())),
             argb => argb == LiveColors.Series.ToArgb());
+
+        // Paused before a spike: the lane scales to the samples it shows, not to the hidden spike.
+        chart.FrozenEnd = DateTime.Now;
+        recorder.Sample(definition.Signals, DateTime.Now.AddSeconds(5), live: true);
+        using var frozenImage = Render(chart);
+        var traceRows = Enumerable.Range(0, chart.Height).Where(y => Enumerable.Range(chart.Width / 2, chart.Width / 2 - 20)
+            .Any(x => frozenImage.GetPixel(x, y).ToArgb() == LiveColors.Series.ToArgb())).ToList();
+        Assert.True(traceRows.Max() - traceRows.Min() > 60, $"trace spans rows {traceRows.Min()}..{traceRows.Max()}");
         form.Close();
     }
 

@@ -78,7 +78,10 @@ public sealed class ExampleTests
             ui.Until(() => proposal.Value != 137, 1.5);
             Assert.Equal(137, proposal.Value);
             Press("Cal_WritePpm", "+137 ppm · " + ChromeText.Get("Cal_Unsaved"));
-            Press("Cal_Save", "+137 ppm · " + ChromeText.Get("Cal_Saved"));
+            proposal.Value = 120; // the operator's own correction outlives the next reads
+            ui.Until(() => proposal.Value != 120, 1.5);
+            Press("Cal_WritePpm", "+120 ppm · " + ChromeText.Get("Cal_Unsaved"));
+            Press("Cal_Save", "+120 ppm · " + ChromeText.Get("Cal_Saved"));
         }
         finally
         {

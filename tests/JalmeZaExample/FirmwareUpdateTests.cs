@@ -28,7 +28,7 @@ public sealed class FirmwareUpdateTests : IDisposable
     }
 
     private static Task<OperationResult> RunAsync(BoardServer server, bool enterBootloader, DeviceProfile? profile = null,
-        IProgress<OperationProgress>? progress = null, CancellationToken token = default)
+        IProgress<OperationProgress>? progress = null, CancellationToken token = default, ProgrammingPlan? plan = null)
     {
         var options = new ConnectionOptions
         {
@@ -36,7 +36,7 @@ public sealed class FirmwareUpdateTests : IDisposable
             SendBootloaderEntry = enterBootloader, ApplicationSlaveAddress = 1, BootloaderEntryDelayMs = 600,
         };
         return new ProgrammingService().ExecuteAsync(options, profile ?? DeviceProfiles.Pic18F46K22, IntelHexParser.ParseFile(Hex),
-            new ProgrammingPlan(true, false, false), progress, null, token);
+            plan ?? new ProgrammingPlan(true, false, false), progress, null, token);
     }
 
     [Fact]
@@ -84,6 +84,18 @@ public sealed class FirmwareUpdateTests : IDisposable
         var error = Assert.Single(result.Errors);
         Assert.Equal(("device-mismatch", Strings.Format("DeviceIdMismatch", (ushort)(Board.DeviceId + 1), Board.DeviceId)), (error.Code, error.Message));
         Assert.Equal(12, board.Sid); // the application's flash is untouched
+    }
+
+    [Fact]
+    public async Task AnEepromOnlyPlanLeavesTheApplicationFlashAsItWas()
+    {
+        var board = new Board(12);
+        using var server = new BoardServer(board, 0);
+
+        var result = await RunAsync(server, enterBootloader: true, plan: new ProgrammingPlan(false, true, false));
+
+        Assert.True(result.Success, string.Join("; ", result.Errors.Select(e => e.Message)));
+        Assert.Equal(12, board.Sid); // not erased
     }
 
     [Fact]

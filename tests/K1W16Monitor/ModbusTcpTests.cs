@@ -111,4 +111,18 @@ public sealed class ModbusTcpTests
         svc.StartLink();
         Assert.Equal(new ushort[] { 849 }, ReadRegisters(port, 0, 1, unit: 7));
     }
+
+    [Fact]
+    public void GatewayRestartedWhileDisconnectedForwardsOnTheNewSettings()
+    {
+        using var box = new Sandbox();
+        using var svc = Serve(box, TcpMode.Gateway, out _);
+        svc.StopLink();
+        var moved = svc.Settings.Clone();
+        moved.TcpPort = Sandbox.FreePort();
+
+        svc.ApplySettings(moved);
+
+        Assert.Equal(new ushort[] { 849 }, ReadRegisters(moved.TcpPort, 0, 1, unit: 7));
+    }
 }

@@ -59,6 +59,8 @@ public sealed class CalibrationPage : UserControl
 
 	private Estado? _ultimo;
 	private double? _ppmMedido, _ppmPunto1, _ppmPunto2, _difVentPunto2;
+	/// <summary>El último ppm propuesto en el spinner; 0 es su valor inicial.</summary>
+	private decimal _ppmPropuesto;
 	private bool _ocupado, _firmwareOk;
 	private int _segRenovar;
 	/// <summary>Anchos fijos de las columnas de la tabla de mediciones.</summary>
@@ -555,12 +557,13 @@ public sealed class CalibrationPage : UserControl
 			}
 		}
 
-		// El ppm calculado se propone para escribir; el operador sigue pudiendo cambiarlo.
-		if (_ppmMedido is { } pm && Math.Abs(pm) <= PPM_MAX)
+		// El ppm calculado se propone para escribir; el operador sigue pudiendo cambiarlo: solo un
+		// spinner que aún muestra la última propuesta recibe la nueva.
+		if (_ppmMedido is { } pm && Math.Abs(pm) <= PPM_MAX && _nudPpm.Value == _ppmPropuesto)
 		{
 			// Out-of-range values are not proposed because the spinner would reject a Value beyond
 			// ±PPM_MAX. Rounding turns 12.5 into 12 (banker's rounding).
-			_nudPpm.Value = (int) Math.Round(pm);
+			_nudPpm.Value = _ppmPropuesto = (int) Math.Round(pm);
 		}
 
 		// Los puntos guardados no dependen de lo vivo: sirven también tras salir del modo.

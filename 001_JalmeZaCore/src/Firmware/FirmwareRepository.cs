@@ -103,7 +103,7 @@ public sealed class FirmwareRepository
             // true and the original error kept; with no usable cache, Index is null.
             if (File.Exists(CachedIndexPath))
             {
-                try { return new FirmwareIndexResult(Parse(await File.ReadAllBytesAsync(CachedIndexPath, token).ConfigureAwait(false)), true, ex.Message); }
+                try { return new FirmwareIndexResult(Parse(await File.ReadAllBytesAsync(CachedIndexPath).ConfigureAwait(false)), true, ex.Message); }
                 catch { /* cache corrompido */ }
             }
             return new FirmwareIndexResult(null, false, ex.Message);

@@ -166,8 +166,9 @@ public sealed class TrendChart : Control
             // Range: fixed for digital, else the visible data padded for headroom.
             double min = double.MaxValue, max = double.MinValue;
             // Both counts are checked because a signal's list can be shorter than the timeline,
-            // for example an empty array for an unknown key.
-            for (int i = from; i < Math.Min(count, values.Count); i++)
+            // for example an empty array for an unknown key; samples after a frozen end are not
+            // visible and do not scale the lane.
+            for (int i = from; i < Math.Min(count, values.Count) && times[i] <= end; i++)
             {
                 double v = values[i];
                 if (double.IsNaN(v)) continue;

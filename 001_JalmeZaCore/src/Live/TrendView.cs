@@ -22,6 +22,7 @@ public sealed class TrendView : UserControl
     private readonly Button _export;
     private readonly Label _status;
     private bool _updatingChecks;
+    private bool _recording;
     private readonly HashSet<TrendSignal> _checked = new();
 
     public TrendView(LiveDefinition def, TrendRecorder recorder)
@@ -60,7 +61,7 @@ public sealed class TrendView : UserControl
         _pause = ToolButton(ChromeText.Get("TrendPause"));
         _pause.Click += (_, _) => TogglePause();
         _clear = ToolButton(ChromeText.Get("TrendClear"));
-        _clear.Click += (_, _) => { _recorder.Clear(); _chart.Invalidate(); UpdateStatus(); };
+        _clear.Click += (_, _) => { _recorder.Clear(); _chart.Invalidate(); UpdateStatus(_recording); };
         _export = ToolButton(ChromeText.Get("TrendExport"));
         _export.Click += (_, _) => ExportCsv();
         _status = new Label { AutoSize = true, Margin = new Padding(12, 6, 0, 0), ForeColor = LiveColors.InkSecondary };
@@ -231,7 +232,7 @@ public sealed class TrendView : UserControl
                 item.Text = caption;
         }
         _updatingChecks = false;
-        UpdateStatus(recording);
+        UpdateStatus(_recording = recording);
         _chart.Invalidate();
     }
 }

@@ -109,8 +109,10 @@ public sealed class BootloaderClient
     public async Task ResetAsync(CancellationToken cancellationToken)
     {
         await SetModeAsync(GeneralMode, cancellationToken).ConfigureAwait(false);
-        // The register write resets the board, so the cached mode no longer matches it afterwards.
         await WriteSingleRegisterAsync(0x0F, 0x0055, cancellationToken).ConfigureAwait(false);
+        // The register write resets the board, so the cached mode no longer matches it afterwards
+        // and the next SetModeAsync writes the coil again.
+        _mode = null;
     }
 
     private async Task SetModeAsync(ushort mode, CancellationToken cancellationToken)

@@ -102,12 +102,16 @@ public sealed class ProgrammingService
                 }
                 await operationLog.WriteAsync("device", device, cancellationToken).ConfigureAwait(false);
 
-                Report(progress, OperationStage.Erasing, Strings.ErasingApplicationFlash, 0, 1);
-                await client.EraseFlashAsync(TimeSpan.FromMilliseconds(1800), cancellationToken).ConfigureAwait(false);
-                // From here on, a failure or cancellation leaves the device possibly blank, so the
-                // result carries an extra warning.
-                erased = true;
-                Report(progress, OperationStage.Erasing, Strings.ApplicationFlashErased, 1, 1);
+                // Only a plan that programs the application flash erases it first.
+                if (plan.ProgramFlash)
+                {
+                    Report(progress, OperationStage.Erasing, Strings.ErasingApplicationFlash, 0, 1);
+                    await client.EraseFlashAsync(TimeSpan.FromMilliseconds(1800), cancellationToken).ConfigureAwait(false);
+                    // From here on, a failure or cancellation leaves the device possibly blank, so the
+                    // result carries an extra warning.
+                    erased = true;
+                    Report(progress, OperationStage.Erasing, Strings.ApplicationFlashErased, 1, 1);
+                }
 
                 await ProgramBlocksAsync(client, blocks, MemoryRegionKind.Flash, OperationStage.ProgrammingFlash,
                     Strings.ProgrammingApplicationFlash, progress, operationLog, cancellationToken).ConfigureAwait(false);
