@@ -191,7 +191,7 @@ public sealed class FirmwareMapCatalog
 
             string display = root.GetProperty("version").GetString() ?? "";
             // Revisions on the VL line get an "L" prefix on their display version.
-            if (root.TryGetProperty("line", out var wereLine) && wereLine.GetString() == "VL")
+            if (root.TryGetProperty("line", out var line) && line.GetString() == "VL")
                 display = "L" + display;
 
             list.Add(new FirmwareVersionInfo

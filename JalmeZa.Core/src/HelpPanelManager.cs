@@ -90,8 +90,7 @@ public class HelpPanelManager
     {
         if (!_enabled) return;
         if (sender is not Control ctrl) return;
-        string? helpText = GetHelpForControl(ctrl);
-        _panelForm.SetHelpText(helpText);
+        _panelForm.SetHelpText(GetHelpForControl(ctrl));
         // If the user closes the panel while help is still enabled, the next hover opens it again.
         if (_enabled && !_panelForm.Visible)
         {

@@ -647,14 +647,14 @@ public sealed class ModuleShell
         _form.BeginInvoke(new Action(() =>
         {
             _liveSyncQueued = false;
-            var shownLiveCheck = _parts.LiveCheck;
+            var liveCheck = _parts.LiveCheck;
             // The state is checked again when the queued delegate runs, because the form, the
             // checkbox or busy mode may have changed in the meantime. A sync skipped while busy is
             // queued again by SetBusy(false).
-            if (_form.IsDisposed || shownLiveCheck == null || shownLiveCheck.IsDisposed || IsBusy) return;
+            if (_form.IsDisposed || liveCheck == null || liveCheck.IsDisposed || IsBusy) return;
             // The hidden checkbox mirrors the preference for a connected module.
             var enabled = _liveOnline && LiveUpdateSetting.Enabled;
-            if (shownLiveCheck.Checked != enabled) shownLiveCheck.Checked = enabled;
+            if (liveCheck.Checked != enabled) liveCheck.Checked = enabled;
         }));
     }
 

@@ -75,14 +75,14 @@ public sealed class MonitorService : IDisposable
     {
         // Old settings are kept only to compare against; s is normalized first so the comparisons
         // see clamped values.
-        var wasOnBus = _settings;
+        var previous = _settings;
         _settings = s.Normalize();
 
-        var busChanged = wasOnBus.PortName != s.PortName || wasOnBus.BaudRate != s.BaudRate
-                         || wasOnBus.Parity != s.Parity || wasOnBus.StopBits != s.StopBits
-                         || wasOnBus.EffectiveAddress != s.EffectiveAddress;
-        var serverChanged = wasOnBus.TcpEnabled != s.TcpEnabled || wasOnBus.TcpPort != s.TcpPort
-                            || wasOnBus.TcpMode != s.TcpMode || wasOnBus.TcpBindAddress != s.TcpBindAddress;
+        var busChanged = previous.PortName != s.PortName || previous.BaudRate != s.BaudRate
+                         || previous.Parity != s.Parity || previous.StopBits != s.StopBits
+                         || previous.EffectiveAddress != s.EffectiveAddress;
+        var serverChanged = previous.TcpEnabled != s.TcpEnabled || previous.TcpPort != s.TcpPort
+                            || previous.TcpMode != s.TcpMode || previous.TcpBindAddress != s.TcpBindAddress;
 
         if (busChanged && IsRunning)
         {
@@ -93,7 +93,7 @@ public sealed class MonitorService : IDisposable
         // disposed.
         if (serverChanged || busChanged)
             RestartServer();
-        if (wasOnBus.LogDirectory != s.LogDirectory)
+        if (previous.LogDirectory != s.LogDirectory)
             LoadHistory();
 
         RefreshMap();

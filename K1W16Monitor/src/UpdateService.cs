@@ -90,8 +90,7 @@ public sealed class UpdateService : IDisposable
             }
 
             State = UpdateState.Downloading;
-            var path = await client.DownloadAsync(update);
-            _installer = path;
+            _installer = await client.DownloadAsync(update);
             // Set after the download succeeds, so a failed download leaves nothing marked ready.
             _ready = update;
             State = UpdateState.Ready;

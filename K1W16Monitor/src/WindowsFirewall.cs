@@ -21,15 +21,15 @@ public static class WindowsFirewall
         var exe = Environment.ProcessPath ?? "";
         // Characters that cmd.exe treats as special or that would break the quoting rule out using
         // the path.
-        var expandable = exe.Length > 0 && exe.IndexOfAny("\"&^%!<>|".ToCharArray()) < 0;
+        var safeToQuote = exe.Length > 0 && exe.IndexOfAny("\"&^%!<>|".ToCharArray()) < 0;
 
         var commands = new List<string>();
         // When the path is safe to quote, the rule is bound to the program;
         // otherwise it falls back to the TCP port.
-        if (expandable)
+        if (safeToQuote)
             commands.Add($"netsh advfirewall firewall delete rule name=all program=\"{exe}\"");
         commands.Add($"netsh advfirewall firewall delete rule name=\"{RuleName}\"");
-        commands.Add(expandable
+        commands.Add(safeToQuote
             ? $"netsh advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow program=\"{exe}\" protocol=TCP profile=any"
             : $"netsh advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow protocol=TCP localport={port} profile=any");
 
@@ -56,7 +56,7 @@ public static class WindowsFirewall
             // The exit code is that of the last command, the add rule.
             if (proc.ExitCode == 0)
             {
-                AppLog.Write($"Windows Firewall: inbound rule '{RuleName}' created ({(expandable ? exe : $"TCP port {port}")})");
+                AppLog.Write($"Windows Firewall: inbound rule '{RuleName}' created ({(safeToQuote ? exe : $"TCP port {port}")})");
                 return Result.Ok;
             }
             error = "netsh: " + proc.ExitCode;

@@ -72,12 +72,12 @@ public sealed class FirmwareRepository
 
     public FirmwareRepository(string? baseLocation = null, string? cacheDirectory = null)
     {
-        string b = baseLocation ?? Environment.GetEnvironmentVariable("EVTENEX_FIRMWARE_URL") ?? DefaultBaseUrl;
-        _isLocal = !b.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
-                && !b.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+        string location = baseLocation ?? Environment.GetEnvironmentVariable("EVTENEX_FIRMWARE_URL") ?? DefaultBaseUrl;
+        _isLocal = !location.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+                && !location.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
         // A trailing slash is forced on URLs so relative names append as path segments; a local
         // folder is used as given and joined with Path.Combine.
-        _base = _isLocal ? b : (b.TrimEnd('/') + "/");
+        _base = _isLocal ? location : (location.TrimEnd('/') + "/");
         CacheDirectory = cacheDirectory ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Evtenex", "JalmeZa", "Firmware");

@@ -315,7 +315,7 @@ public partial class FirmwareUpdateForm : Form
 
             var question = string.Format(T("Fw_Confirm"), description, _target.DeviceName);
             if (link.IsTcp)
-                question += Environment.NewLine + Environment.NewLine + string.Format(T("Fw_TcpBaudNote"), 38400);
+                question += Environment.NewLine + Environment.NewLine + string.Format(T("Fw_TcpBaudNote"), ProgrammingService.BootloaderBaudRate);
 
             if (MessageBox.Show(this, question, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                 return;

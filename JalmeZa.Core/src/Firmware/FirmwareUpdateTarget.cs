@@ -11,9 +11,9 @@ public sealed class FirmwareUpdateTarget
     public string DeviceName { get; init; } = "";
     public ushort[] Bids { get; init; } = Array.Empty<ushort>();
     public string Mcu { get; init; } = "PIC18F46K22";
-    public ushort EntryRegister { get; init; } = 0x000B;
-    public ushort EntryValue { get; init; } = 0x0055;
-    public int EntryDelayMs { get; init; } = 5000;
+    public ushort EntryRegister { get; init; } = CyvidexBootConstants.Application.BootloaderEntryRegister;
+    public ushort EntryValue { get; init; } = CyvidexBootConstants.Application.BootloaderEntryValue;
+    public int EntryDelayMs { get; init; } = CyvidexBootConstants.Application.BootloaderEntryDelayMs;
     public ushort MinimumBootloaderSid { get; init; }
 
     /// <summary>

@@ -289,8 +289,8 @@ public sealed class TrendChart : Control
                     {
                         // Closes the step outline down to the zero level so the filled area covers
                         // the time the signal is high.
-                        var step2 = new List<PointF>(pts) { new(pts[^1].X, Y(0)), new(pts[0].X, Y(0)) };
-                        g.FillPolygon(fill, step2.ToArray());
+                        var area = new List<PointF>(pts) { new(pts[^1].X, Y(0)), new(pts[0].X, Y(0)) };
+                        g.FillPolygon(fill, area.ToArray());
                     }
                     g.DrawLines(line, pts.ToArray());
                 }

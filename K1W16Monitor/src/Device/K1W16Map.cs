@@ -14,12 +14,12 @@ namespace K1W16Monitor.Device;
 /// </summary>
 public static class K1W16Map
 {
-    private const ushort K1W16Bid = 0x1201;
+    internal const ushort K1W16Bid = 0x1201;
 
     /// <summary>
     /// The newest firmware the monitor was checked against.
     /// </summary>
-    private const ushort LastVerifiedSid = 849;
+    internal const ushort LastVerifiedSid = 849;
 
     public static bool IsK1W16(ushort bid) => bid == K1W16Bid;
 

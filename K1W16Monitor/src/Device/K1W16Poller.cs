@@ -81,7 +81,7 @@ public sealed class K1W16Poller
                           $"{K1W16Map.FirmwareLabel(_sid)}, BID 0x{_bid:X4}"
                         : $"Connected on {_master.Description}: firmware " +
                           $"{K1W16Map.FirmwareLabel(_sid)} (SID 0x{_sid:X4}) not verified; " +
-                          $"the monitor was checked up to {K1W16Map.FirmwareLabel(849)}");
+                          $"the monitor was checked up to {K1W16Map.FirmwareLabel(K1W16Map.LastVerifiedSid)}");
                 }
 
                 bool errors = false;
@@ -95,7 +95,7 @@ public sealed class K1W16Poller
                     _lastInfo = ok ? DateTime.Now : DateTime.Now - InfoRefresh + InfoRetry;
                 }
 
-                int ok2 = 0;
+                int succeeded = 0;
                 int tried = 0;
                 int silent = 0;
                 for (int ch = 1; ch <= 16; ch++)
@@ -111,20 +111,20 @@ public sealed class K1W16Poller
                     // Once three reads in a row fail before any success this cycle, the remaining
                     // channels are skipped so a dead link does not wait out a timeout for each
                     // one.
-                    if (ok2 == 0 && silent >= SilentReadsToAbort)
+                    if (succeeded == 0 && silent >= SilentReadsToAbort)
                     {
                         _status[ch] = null;
                         _value[ch] = null;
                         continue;
                     }
 
-                    if (await ReadChannelAsync(unit, ch, ct)) { ok2++; silent = 0; }
+                    if (await ReadChannelAsync(unit, ch, ct)) { succeeded++; silent = 0; }
                     else { errors = true; silent++; }
                 }
 
                 // A cycle with no enabled channels counts as good; only cycles where every
                 // attempted read failed count toward the disconnect limit.
-                if (tried == 0 || ok2 > 0)
+                if (tried == 0 || succeeded > 0)
                 {
                     _lastGood = DateTime.Now;
                     failedCycles = 0;

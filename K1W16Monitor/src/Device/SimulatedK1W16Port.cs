@@ -41,7 +41,7 @@ public sealed class SimulatedK1W16Port : IRtuPort
     public SimulatedK1W16Port()
     {
         _regs[0] = 849;
-        _regs[1] = 4609;
+        _regs[1] = K1W16Map.K1W16Bid;
         for (int ch = 1; ch <= 16; ch++)
         {
             int b = K1W16Map.Base(ch);

@@ -165,10 +165,10 @@ public partial class MainForm : Form
         var liveStates = channels.Select(n => snap.Channels[n - 1]).ToList();
 
         // Plot/tile/legend eligibility — independent of the slot assignment below.
-        var havingCapacity = channels.Where(n => !_svc.Settings.HiddenInChart.Contains(n)).ToList();
+        var unhidden = channels.Where(n => !_svc.Settings.HiddenInChart.Contains(n)).ToList();
         // Any visible channel beyond the first MaxPlotted is hidden; with 11 unhidden channels,
         // the last 3 in LoggedChannels order are added to HiddenInChart.
-        var overflow = havingCapacity.Skip(MaxPlotted).ToList();
+        var overflow = unhidden.Skip(MaxPlotted).ToList();
         if (overflow.Count > 0)
         {
             s.HiddenInChart.AddRange(overflow);   // persist so the cap sticks across restarts
@@ -231,7 +231,7 @@ public partial class MainForm : Form
         };
         // Warns only while connected, comparing against the label for firmware 849.
         if (snap.Link == LinkStatus.Connected && !K1W16Map.IsVerifiedFirmware(snap.Sid))
-            text += "   " + L.F("FirmwareNotVerified", K1W16Map.FirmwareLabel(snap.Sid), K1W16Map.FirmwareLabel(849));
+            text += "   " + L.F("FirmwareNotVerified", K1W16Map.FirmwareLabel(snap.Sid), K1W16Map.FirmwareLabel(K1W16Map.LastVerifiedSid));
         lblLink.SetStatus(port, glyph, color, text);
 
         (long ok, long fail) = _svc.Counters;
@@ -347,9 +347,8 @@ public partial class MainForm : Form
 
     private void mnuAbout_Click(object? sender, EventArgs e)
     {
-        string version = UpdateService.CurrentVersion;
         MessageBox.Show(this,
-            L.F("AboutText", version, AppSettings.FilePath, Path.Combine(AppSettings.Folder, "k1w16monitor.log")),
+            L.F("AboutText", UpdateService.CurrentVersion, AppSettings.FilePath, Path.Combine(AppSettings.Folder, "k1w16monitor.log")),
             L.T("MenuAbout"), MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 

@@ -572,7 +572,7 @@ public partial class SettingsForm
         //
         colAlias.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         colAlias.HeaderText = "Display name";
-        colAlias.MaxInputLength = 32;
+        colAlias.MaxInputLength = AppSettings.MaxAliasLength;
         colAlias.Name = "colAlias";
         colAlias.SortMode = DataGridViewColumnSortMode.NotSortable;
         //

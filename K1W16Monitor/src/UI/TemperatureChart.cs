@@ -164,10 +164,10 @@ public sealed class TemperatureChart : Control, IThemed
             // so a week of 5-second samples draws as quickly as an hour and looks the same.
             if (run.Count >= 2 && (int)run[^1].X == (int)p.X && (int)run[^2].X == (int)p.X)
             {
-                float a = Math.Min(p.Y, Math.Min(run[^1].Y, run[^2].Y));
-                float b = Math.Max(p.Y, Math.Max(run[^1].Y, run[^2].Y));
-                run[^2] = new PointF(run[^2].X, a);
-                run[^1] = new PointF(run[^2].X, b);
+                float low = Math.Min(p.Y, Math.Min(run[^1].Y, run[^2].Y));
+                float high = Math.Max(p.Y, Math.Max(run[^1].Y, run[^2].Y));
+                run[^2] = new PointF(run[^2].X, low);
+                run[^1] = new PointF(run[^2].X, high);
             }
             else run.Add(p);
         }

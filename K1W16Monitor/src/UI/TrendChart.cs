@@ -29,8 +29,8 @@ public sealed record SeriesStats(float? Current, float? Min, float? Max, float? 
             if (float.IsNaN(v)) continue;
             // Samples are taken in order, so the last non-NaN value seen is the latest.
             current = v;
-            min = min is { } m ? Math.Min(m, v) : v;
-            max = max is { } hh ? Math.Max(hh, v) : v;
+            min = min is { } lo ? Math.Min(lo, v) : v;
+            max = max is { } hi ? Math.Max(hi, v) : v;
             sum += v; count++;
         }
         return new(current, min, max, count == 0 ? null : (float)(sum / count));

@@ -87,13 +87,13 @@ public sealed partial class ExampleForm : Form
         _help.SetHelp(buttonConnect, L("Connects to the board over Modbus TCP and reads its SID and BID.", "Conecta con la placa por Modbus TCP y lee su SID y BID."));
         _help.SetHelp(calibrationPage, L("Calibrates the board's clock against a reference frequency on pickup 1.", "Calibra el reloj de la placa con una frecuencia de referencia en el pickup 1."));
 
-        OnClick((_, _) => NewConfiguration(), btnNew, nuevoToolStripMenuItem);
-        OnClick((_, _) => OpenConfiguration(), btnLoadFromFile, abrirToolStripMenuItem);
-        OnClick((_, _) => SaveConfiguration(), btnSaveToFile, guardarToolStripMenuItem);
-        OnClick((_, _) => ShowAbout(), btnAbout, acercaDeToolStripMenuItem);
-        OnClick(async (_, _) => await RunAsync(ChromeText.Get("Connect"), _com.ConnectAsync), buttonConnect, conectarToolStripMenuItem);
-        OnClick(async (_, _) => await RunAsync(ChromeText.Get("Disconnect"), _com.DisconnectAsync), buttonDisconnect, desconectarToolStripMenuItem);
-        OnClick((_, _) => EditSettings(), buttonSettings, ajustesToolStripMenuItem);
+        WireClick((_, _) => NewConfiguration(), btnNew, nuevoToolStripMenuItem);
+        WireClick((_, _) => OpenConfiguration(), btnLoadFromFile, abrirToolStripMenuItem);
+        WireClick((_, _) => SaveConfiguration(), btnSaveToFile, guardarToolStripMenuItem);
+        WireClick((_, _) => ShowAbout(), btnAbout, acercaDeToolStripMenuItem);
+        WireClick(async (_, _) => await RunAsync(ChromeText.Get("Connect"), _com.ConnectAsync), buttonConnect, conectarToolStripMenuItem);
+        WireClick(async (_, _) => await RunAsync(ChromeText.Get("Disconnect"), _com.DisconnectAsync), buttonDisconnect, desconectarToolStripMenuItem);
+        WireClick((_, _) => EditSettings(), buttonSettings, ajustesToolStripMenuItem);
         btnReadFromDevice.Click += async (_, _) => await RunAsync(ChromeText.Get("ReadFromDevice"), ReadFromDeviceAsync);
         btnSendConfigToDevice.Click += async (_, _) => await RunAsync(ChromeText.Get("SendToDevice"), SendToDeviceAsync);
         btnDeviceReset.Click += async (_, _) => await RunAsync(ChromeText.Get("RestartDevice"), RestartDeviceAsync);
@@ -121,7 +121,7 @@ public sealed partial class ExampleForm : Form
 
     private static string L(string en, string es) => CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "es" ? es : en;
 
-    private static void OnClick(EventHandler handler, Button button, ToolStripItem item)
+    private static void WireClick(EventHandler handler, Button button, ToolStripItem item)
     {
         button.Click += handler;
         item.Click += handler;

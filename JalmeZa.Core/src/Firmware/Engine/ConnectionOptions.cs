@@ -21,5 +21,5 @@ public sealed record ConnectionOptions
     public byte ApplicationSlaveAddress { get; init; } = CyvidexBootConstants.Application.BroadcastSlaveAddress;
     public ushort BootloaderEntryRegister { get; init; } = CyvidexBootConstants.Application.BootloaderEntryRegister;
     public ushort BootloaderEntryValue { get; init; } = CyvidexBootConstants.Application.BootloaderEntryValue;
-    public int BootloaderEntryDelayMs { get; init; } = CyvidexBootConstants.Application.BootloaderEntryDelay2LevelMs;
+    public int BootloaderEntryDelayMs { get; init; } = CyvidexBootConstants.Application.BootloaderEntryDelayMs;
 }

@@ -20,6 +20,6 @@ public static class CyvidexBootConstants
         public const ushort BootloaderEntryRegister = 0x000B;
         public const ushort BootloaderEntryValue = 0x0055;
         /// <summary>Wait after the entry request before the bootloader answers.</summary>
-        public const int BootloaderEntryDelay2LevelMs = 5000;
+        public const int BootloaderEntryDelayMs = 5000;
     }
 }
