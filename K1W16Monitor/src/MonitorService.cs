@@ -103,17 +103,19 @@ public sealed class MonitorService : IDisposable
 
     // ---- Serial link -------------------------------------------------------
 
+    // In demo mode the master talks to the simulated board instead of opening a COM port.
+    private RtuMaster NewMaster(AppSettings s) => new(_simulated is {} sim
+        ? () => sim
+        : () => new SerialRtuPort(s.PortName, s.BaudRate, s.Parity, s.StopBits));
+
     public void StartLink()
     {
         if (_pollTask is not null) return;
         var s = _settings;
 
-        // In demo mode the master talks to the simulated board instead of opening a COM port. A
-        // master the server made while the link was stopped lets its port go first.
+        // A master the server made while the link was stopped lets its port go first.
         _master?.Dispose();
-        _master = new RtuMaster(_simulated is {} sim
-            ? () => sim
-            : () => new SerialRtuPort(s.PortName, s.BaudRate, s.Parity, s.StopBits));
+        _master = NewMaster(s);
         if (_demo) _settings.AutoAddress = true;  // the simulated board always answers on Sid
         _poller = new K1W16Monitor.Device.K1W16Poller(_master, () => _settings);
         _poller.Updated += OnPollerUpdated;
@@ -196,7 +198,7 @@ public sealed class MonitorService : IDisposable
             _lastServerAttempt = DateTime.Now;
             // Created here when the server starts while no link runs, on the simulated board in
             // demo mode; StartLink replaces it later.
-            _master ??= new RtuMaster(_simulated is {} sim ? () => sim : () => new SerialRtuPort(s.PortName, s.BaudRate, s.Parity, s.StopBits));
+            _master ??= NewMaster(s);
 
             var server = new ModbusTcpServer(s.TcpMode, _master,
                                              () => _settings,
